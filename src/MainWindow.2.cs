@@ -271,10 +271,6 @@ public partial class MainWindow : HbChromeWindow
         }
     }
 
-    /// <summary>Открыть кабинет.</summary>
-    private void OpenCabinet()
-    { try { Navigate(new CabinetWindow(this)); } catch { } }
-
     private void OpenSettings()
     { try { Navigate(new SettingsWindow()); } catch { } }
 

@@ -81,8 +81,8 @@ internal class HbCoreContext
         List<Profile> profiles;
         HbResolvedType type;
         if (profile.ConfigType == "POLICYGROUP") { profiles = ResolvePolicyGroupProfiles(store, profile); type = HbResolvedType.PolicyGroup; }
-        else if (profile.ConfigType == "PROXYCHAIN") { profiles = ResolveProxyChainProfiles(store, profile); type = profiles.Count > 1 ? HbResolvedType.Chain : HbResolvedType.Single; }
-        else { profiles = ResolveChainFromGroup(store, profile); type = profiles.Count > 1 ? HbResolvedType.Chain : HbResolvedType.Single; }
+        else if (profile.ConfigType == "PROXYCHAIN") { profiles = ResolveProxyChainProfiles(store, profile); type = profiles.Count > 1 ? HbResolvedType.ProxyChain : HbResolvedType.Normal; }
+        else { profiles = ResolveChainFromGroup(store, profile); type = profiles.Count > 1 ? HbResolvedType.ProxyChain : HbResolvedType.Normal; }
         return new HbResolvedOutbound { Tag = tag, Profile = profile, ResolvedProfiles = profiles, Type = type };
     }
 

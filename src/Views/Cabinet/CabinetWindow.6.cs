@@ -241,39 +241,5 @@ namespace TelriRel.Views.Cabinet
             }
             Load();
         }
-
-        /// <summary>
-        /// Sends a single finish request for the given state. Unlike the start call, it passes the
-        /// cancellation token, so cancelling aborts it.
-        /// </summary>
-        async System.Threading.Tasks.Task PollTelegramAsync(string state, CancellationToken token)
-        {
-            // The state is URL-escaped before it is placed in the query string.
-            HbApiResult fr = await HbApiClient.Request("GET", EP.TgFinish + "?state=" + Uri.EscapeDataString(state), null, null, token);
-            if (token.IsCancellationRequested) return;
-            if (fr.Success)
-            {
-                JsonObject obj = HbApiClient.JObj(fr.Data);
-                string tok = HbApiClient.JStr(obj, "token");
-                if (!string.IsNullOrWhiteSpace(tok)) session.Token = tok;
-                // Email binding is needed when the user object's bound flag is false. With that
-                // flag, the toast is followed by the binding screen; without it, login completes.
-                bool needsBind = !HbApiClient.JBool(obj, "user", CabKeys.Binded);
-                await Ui(token, delegate { CabKit.Toast(Host, L("hb_cab_tg_success"), false); });
-                await Ui(token, delegate
-                {
-                    if (needsBind) Push(new CabRoute.BindEmailFresh());
-                    else OnLoggedIn();
-                });
-                return;
-            }
-            // A null error message becomes empty after trimming.
-            string why = fr.ErrorMessage?.Trim() ?? "";
-            // An error equal to CabKeys.NotRegistered shows no toast. A blank message falls back
-            // to the generic failure text.
-            if (why != CabKeys.NotRegistered) await Ui(token, delegate { CabKit.Toast(Host, why.Length > 0 ? why : L("hb_cab_tg_fail"), false); });
-            // Reload runs after every failed finish request, whether or not a toast was shown.
-            await Ui(token, delegate { Reload(); });
-        }
     }
 }

@@ -213,13 +213,6 @@ internal partial class CabinetWindow : HbPage
     }
 
     /// <summary>
-    /// Passes the news item, a localized default image name and the captured token to
-    /// AttachAttachment.
-    /// </summary>
-    private Task OpenNewsImage(JsonObject item, string? tok2) =>
-        AttachAttachment(item, L("hb_cab_image_default"), tok2);
-
-    /// <summary>
     /// Adds an empty Border to body right away so the image keeps its position in the layout. The
     /// bytes are then fetched on the thread pool. If no bytes arrive, liveTag has changed, or
     /// decoding throws, the holder stays empty.

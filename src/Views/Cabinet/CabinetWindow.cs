@@ -206,49 +206,6 @@ internal partial class CabinetWindow : HbPage
         return s.Root;
     }
 
-    private void LoadNotifications(CabKit.ScreenRef s, object tag)
-    {
-        s.SetBusy(true);
-        var tok = token;
-        Fire(async () =>
-        {
-            // Notifications are requested with status=all.
-            var r = await HbApiClient.Request("GET", "notifications?status=all", null, tok, CancellationToken.None);
-            // The UI part runs through Host's dispatcher at Background priority rather than
-            // through a plain Post.
-            await Host.Dispatcher.InvokeAsync(async () =>
-            {
-                if (!ReferenceEquals(liveTag, tag)) return;
-                s.SetBusy(false);
-                try
-                {
-                    if (!r.Success && r.Status == 401) { OnSessionLost(true); return; }
-                    if (!r.Success) { await CabKit.ErrorDialog(Host, r.ErrorMessage ?? L("hb_cab_request_failed")); return; }
-                    var items = HbApiClient.JArr(r.Data).OfType<JsonObject>().ToList();
-                    if (items.Count == 0) s.Body.Children.Add(CabKit.Line(L("hb_cab_notifs_empty")));
-                    foreach (var n0 in items)
-                    {
-                        var c = CabKit.Card(null);
-                        var title = HbApiClient.JStr(n0, "title");
-                        c.Inner.Children.Add(CabKit.Line(title == "" ? L("hb_cab_notif_item") : title, 16, true));
-                        // Several candidate keys are given for the body so different payload
-                        // shapes still fill the card; an empty result adds no line.
-                        var body = HbApiClient.JStr(n0, "content", "body", "message", "text");
-                        if (body != "") c.Inner.Children.Add(CabKit.Line(body));
-                        var date = HbApiClient.JStr(n0, "created_at", "created", "date");
-                        // A timestamp shaped like YYYY-MM-DDThh:mm:ss is cut to 16 characters and
-                        // its T replaced, giving "YYYY-MM-DD hh:mm"; strings shorter than 16 are
-                        // kept whole.
-                        if (date != "") c.Inner.Children.Add(CabKit.Line(date.Substring(0, Math.Min(16, date.Length)).Replace('T', ' '), 13));
-                        s.Body.Children.Add(c.Root);
-                    }
-                    s.Body.Children.Add(CabKit.CabButton(L("hb_cab_back"), true, false, Pop));
-                }
-                catch { }
-            }, DispatcherPriority.Background);
-        });
-    }
-
     private Control ReferralsScreen(CancellationToken ct)
     {
         var s = CabKit.Screen(L("hb_cab_ref_title"), onBack: Pop);

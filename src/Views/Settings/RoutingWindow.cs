@@ -131,7 +131,7 @@ internal class RoutingWindow : HbPage
     {
         var name = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 4, VerticalAlignment = VerticalAlignment.Center };
         name.Children.Add(new TextBlock { Text = r.Remarks ?? "", FontSize = 16, Foreground = FG, MaxLines = 1, TextTrimming = TextTrimming.CharacterEllipsis, VerticalAlignment = VerticalAlignment.Center });
-        if (r.Locked == true) name.Children.Add(SetIcons.Icon("lock", 16, DIM));
+        if (r.Locked == true) name.Children.Add(TelriRel.Views.Cabinet.CabIcons.Icon("lock", 16, DIM));
         var desc = new StackPanel { Spacing = 4, VerticalAlignment = VerticalAlignment.Center };
         desc.Children.Add(name);
         string s = (r.Domain?.Count > 0) ? string.Join(", ", r.Domain)

@@ -103,7 +103,7 @@ internal static class SetKit
     {
         // When no tint is given, the icon uses OnSurface, matching the other row icons.
         var btn = new Button {
-            Content = SetIcons.Icon(icon, 24, tint ?? OnSurface),
+            Content = Cabinet.CabIcons.Icon(icon, 24, tint ?? OnSurface),
             Width = 48, Height = 48,
             Background = Brushes.Transparent,
             BorderThickness = new Thickness(0),
@@ -119,7 +119,7 @@ internal static class SetKit
 
     public static Control GroupHeader(string title, bool expanded, Action onToggle)
     {
-        var arrow = SetIcons.Icon("expand", 24, Secondary);
+        var arrow = Cabinet.CabIcons.Icon("expand", 24, Secondary);
         // The rotation is fixed when the header is built, and clicking only calls onToggle. To
         // show the new state, the caller must rebuild the header with the flipped expanded flag.
         arrow.RenderTransform = new RotateTransform(expanded ? 180 : 0);
@@ -152,7 +152,7 @@ internal static class SetKit
 
         if (icon != null)
         {
-            var iconCtrl = SetIcons.Icon(icon, 24, OnSurface);
+            var iconCtrl = Cabinet.CabIcons.Icon(icon, 24, OnSurface);
             iconCtrl.Margin = new Thickness(0, 0, 16, 0);
             iconCtrl.VerticalAlignment = VerticalAlignment.Center;
             grid.Children.Add(iconCtrl);
@@ -203,7 +203,7 @@ internal static class SetKit
     // ── SwitchRow ─────────────────────────────────────────────────────────────
 
     public static Control SwitchRow(string title, string? summary, bool value,
-        Action<bool> onChange, bool enabled = true, string? icon = null)
+        Action<bool> onChange, bool enabled = true, string? icon = null, bool indented = false)
     {
         // cur is captured by the click lambda and carries the switch state between clicks. The
         // value passed in is only the starting state.
@@ -214,11 +214,13 @@ internal static class SetKit
         var trailing = switchHolder;
         // Each click flips cur, draws a new switch for it, then calls onChange with the new value.
         // A first click on a row built with true reports false.
-        return RowBase(title, summary, enabled, () => {
+        var row = RowBase(title, summary, enabled, () => {
             cur = !cur;
             switchHolder.Content = M3Switch(cur, 0.8);
             onChange(cur);
         }, trailing, icon);
+        if (indented) row.Margin = new Thickness(16, 0, 0, 0);
+        return row;
     }
 
     /// Compact standalone switch, rendered at the given scale.
@@ -589,7 +591,7 @@ internal static class SetKit
             BorderThickness = new Thickness(0), Padding = new Thickness(12, 10) };
         var delRow = new StackPanel { Orientation = Orientation.Horizontal,
             Spacing = 8, VerticalAlignment = VerticalAlignment.Center };
-        delRow.Children.Add(SetIcons.Icon("delete", 18, Primary));
+        delRow.Children.Add(Cabinet.CabIcons.Icon("delete", 18, Primary));
         delRow.Children.Add(new TextBlock { Text = L("action_delete"), FontSize = 14,
             FontWeight = FontWeight.Medium, Foreground = Primary, VerticalAlignment = VerticalAlignment.Center });
         delBtn.Content = delRow;

@@ -109,7 +109,7 @@ internal class TranslatorsWindow : HbChromeWindow
 			var body = new StackPanel { Orientation = Orientation.Horizontal, VerticalAlignment = VerticalAlignment.Center };
 			if (hasLink)
 			{
-				body.Children.Add(SetIcons.Icon("github", 20, SetKit.Primary));
+				body.Children.Add(TelriRel.Views.Cabinet.CabIcons.Icon("github", 20, SetKit.Primary));
 				body.Children.Add(new TextBlock
 				{
 					Text = name,

@@ -1,0 +1,5 @@
+namespace TelriRel.Services;
+
+public static class XrayConfigBuilder
+{
+}

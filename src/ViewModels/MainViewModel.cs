@@ -1,0 +1,5 @@
+namespace TelriRel.ViewModels;
+
+public class MainViewModel
+{
+}

@@ -1,0 +1,9 @@
+namespace TelriRel.ViewModels;
+
+public class ProfileRow
+{
+}
+
+public class ServerRow : ProfileRow
+{
+}
