@@ -144,7 +144,7 @@ internal class Program
             // GeoFilesSources.
             var list = HbAssets.BuildList(HbSettings.GetString("pref_geo_files_sources", HbAssets.GeoFilesSources[0]));
             Console.WriteLine($"assets={list.Count}");
-            var rep = HbAssets.DownloadAllAsync(list).GetAwaiter().GetResult();
+            var rep = HbAssets.DownloadAllAsync(list, 0, null, null).GetAwaiter().GetResult();
             Console.WriteLine($"success={rep.Success}");
             // Each failed entry gets its own failed= line after the success count.
             foreach (var f in rep.Failed) Console.WriteLine($"failed={f}");

@@ -1,6 +1,5 @@
 /*
- * Waits a set number of seconds and then queues rd on the UI thread, and opens a frame editor from
- * a type string split at its first colon.
+ * Opens a frame editor from a type string split at its first colon.
  */
 using System;
 using System.Threading.Tasks;
@@ -11,12 +10,6 @@ namespace TelriRel
     [System.Reflection.Obfuscation(Exclude = true, ApplyToMembers = true)]
     public partial class MainWindow : Views.HbChromeWindow
     {
-        private async Task ScheduleDelayedUpdate(int updDelay)
-        {
-            await Task.Delay(TimeSpan.FromSeconds(updDelay));
-            Dispatcher.UIThread.Post(rd);
-        }
-
         private void OpenEditorFromType(string editType)
         {
             try

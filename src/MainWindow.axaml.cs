@@ -127,7 +127,7 @@ public partial class MainWindow : Views.HbChromeWindow
             {
                 await System.Threading.Tasks.Task.Delay(updDelay);
                 Dispatcher.UIThread.Post(() =>
-                    Views.Settings.UpdateWindow.OfferUpdate(this, new HbUpdate.Result(true, "9.9.9", null, "Test update", null), () => { }));
+                    Views.Settings.UpdateWindow.OfferUpdate(this, new HbUpdate.Result(true, "9.9.9", null, "Test update", false), () => { }));
             });
 
         // The same button closes search when searching, and opens the drawer pane otherwise.
@@ -180,7 +180,7 @@ public partial class MainWindow : Views.HbChromeWindow
             if ((DateTime.UtcNow - subCheck).TotalMinutes >= 1)
             {
                 subCheck = DateTime.UtcNow;
-                if (HbSubs.AnyDue()) RunSubUpdateAsync(silent: true, install: true);
+                if (HbSubs.AnyDue()) RunSubUpdateAsync(silent: true, dueOnly: true);
             }
         };
         // subCheck is set before the first tick, so the tick's first check comes about a minute
@@ -189,7 +189,7 @@ public partial class MainWindow : Views.HbChromeWindow
         timer.Start();
         subCheck = DateTime.UtcNow;
         if (HbSubs.AnyDue())
-            RunSubUpdateAsync(silent: true, install: true);
+            RunSubUpdateAsync(silent: true, dueOnly: true);
         if (HbSettings.GetBool("pref_autoconnect") || System.Environment.GetEnvironmentVariable("HB_AUTOCONNECT") == "1")
         {
             // Declared as null! first so the lambda can unsubscribe itself; autoconnect then runs
@@ -295,7 +295,7 @@ public partial class MainWindow : Views.HbChromeWindow
                         _ => ""
                     };
                     if (!string.IsNullOrEmpty(guid))
-                        new Views.Servers.ServerWin(vm, guid).Show(this);
+                        _ = OpenEditorAsync(guid);
                 });
         }
 

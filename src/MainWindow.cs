@@ -25,6 +25,7 @@ using Avalonia.Controls.Primitives;
 using Avalonia.Controls.Shapes;
 using Avalonia.Media;
 using Avalonia.Input;
+using Avalonia.Input.Platform;
 using Avalonia.Interactivity;
 using Avalonia.Layout;
 using Avalonia.Threading;
@@ -249,11 +250,9 @@ public partial class MainWindow
                     string text = null;
                     if (Clipboard != null)
                     {
-                        var data = await Clipboard.TryGetDataAsync();
-                        // The clipboard result is either a plain string or a data transfer object
-                        // from which text is read; anything else leaves text null and shows the
-                        // empty-clipboard message.
-                        text = data as string ?? (data as Avalonia.Input.IDataTransfer)?.TryGetText();
+                        // A clipboard without text leaves text null and shows the empty-clipboard
+                        // message.
+                        text = await Clipboard.TryGetTextAsync();
                     }
                     if (string.IsNullOrWhiteSpace(text)) { ShowMessage(L("Буфер обмена пуст.", "Clipboard is empty.")); break; }
                     text = text.Trim();

@@ -157,7 +157,7 @@ namespace TelriRel.Services
         /// Only "1" or "true" in any letter case gives true; any other stored value, such as "yes"
         /// or "", gives false rather than the default.
         /// </summary>
-        public static bool GetBool(string key, bool def)
+        public static bool GetBool(string key, bool def = false)
         {
             lock (gate)
             {

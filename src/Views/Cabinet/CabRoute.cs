@@ -3,7 +3,6 @@
  * navigation code can pattern-match on the case and read its payload: an email, a service
  * identifier, or a news item.
  */
-using TelriRel.ViewModels.Cabinet;
 
 namespace TelriRel.Views.Cabinet
 {

@@ -14,7 +14,6 @@ using Avalonia.Layout;
 using Avalonia.Media;
 using TelriRel.Services;
 using TelriRel.Views.Cabinet;
-using TelriRel.Views.Pages;
 
 namespace TelriRel.Views.Settings;
 

@@ -221,8 +221,8 @@ internal class RoutingWindow : HbPage
 
     private void PresetDlg()
     {
-        string[] names = HbRouting.Presets.Select(p => L(p.text)).ToArray();
-        string[] files = HbRouting.Presets.Select(p => p.file).ToArray();
+        string[] names = HbRouting.Presets.Select(p => L(p.TitleKey)).ToArray();
+        string[] files = HbRouting.Presets.Select(p => p.File).ToArray();
         // Names come from preset text keys passed through L, values are file ids, and the first
         // preset is preselected; a preset replaces the whole rule set.
         SetKit.ListDlg(this, L("routing_settings_import_predefined_rulesets"), names, files, files[0], f =>
@@ -239,11 +239,7 @@ internal class RoutingWindow : HbPage
         {
             if (Clipboard != null)
             {
-                var d = await Clipboard.TryGetDataAsync();
-                // The clipboard may return plain text or a transfer object, so both shapes are
-                // checked for text.
-                t = d as string;
-                if (t == null && d is IDataTransfer dt) t = dt.TryGetText();
+                t = await Clipboard.TryGetTextAsync();
             }
         }
         catch { }

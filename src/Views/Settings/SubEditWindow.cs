@@ -15,7 +15,6 @@ using Avalonia.Collections;
 using Avalonia.Controls;
 using Avalonia.Layout;
 using Avalonia.Media;
-using TelriRel.Core;
 using TelriRel.Services;
 using TelriRel.Views.Cabinet;
 

@@ -11,7 +11,6 @@ using Avalonia.Controls;
 using Avalonia.Input;
 using Avalonia.Layout;
 using Avalonia.Media;
-using TelriRel.Core;
 using TelriRel.Services;
 using System;
 using System.Collections.Generic;

@@ -56,7 +56,7 @@ internal class TranslatorsWindow : HbChromeWindow
 	{
 		try
 		{
-			string path = Path.Combine(AppContext.BaseDirectory, "Assets", "translators.json");
+			string path = System.IO.Path.Combine(AppContext.BaseDirectory, "Assets", "translators.json");
 			if (!File.Exists(path)) return [];
 			using var doc = JsonDocument.Parse(File.ReadAllText(path));
 			var list = new List<Credit>();
