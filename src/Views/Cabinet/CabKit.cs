@@ -74,6 +74,9 @@ internal static class CabKit
         public Control Root = new Border();
         public StackPanel Body = new();
         public Action<bool> SetBusy = _ => { };
+
+        /// <summary>Adds a section heading to the body.</summary>
+        public void Section(string title) => Body.Children.Add(Line(title, 18, true));
     }
 
     /// <summary>
@@ -86,7 +89,7 @@ internal static class CabKit
     /// HbScreen + HbTopBar: pinned navy top bar with a back arrow and the flag+title,
     /// a busy track right under it, and the body inside a scroll view.
     /// </summary>
-    public static ScreenRef Screen(string title, string? subtitle, Action? onBack,
+    public static ScreenRef Screen(string title, string? subtitle = null, Action? onBack = null,
         Bitmap? titleFlag = null)
     {
         // Callers add their controls to body; it sits last in the scrolling content, after the
@@ -237,13 +240,13 @@ internal static class CabKit
     /// RedSoft text; bold alone gives Snow, plain gives the dimmer Snow72.
     /// </summary>
     public static TextBlock Line(string text, int fontSize = 15, bool bold = false,
-        bool accent = false) =>
+        bool accent = false, bool muted = false) =>
         new()
         {
             Text = text,
             FontSize = fontSize,
             FontWeight = bold ? FontWeight.Bold : FontWeight.Normal,
-            Foreground = accent ? RedSoft : bold ? Snow : Snow72,
+            Foreground = accent ? RedSoft : bold ? Snow : muted ? Snow60 : Snow72,
             TextWrapping = TextWrapping.Wrap,
         };
 
@@ -386,6 +389,36 @@ internal static class CabKit
         };
     }
 
+    /// <summary>A bare HbButton, for callers that wire Click themselves.</summary>
+    public static Button CabButton(string label) => (Button)((Border)CabButton(label, false, false, null)).Child!;
+
+    /// <summary>HbButton by width and emphasis: a primary button is red, the others outlined.</summary>
+    public static Control CabButton(string label, Action action, bool full, bool primary)
+    {
+        var b = CabButton(label, !primary, false, action);
+        if (!full) b.HorizontalAlignment = HorizontalAlignment.Left;
+        return b;
+    }
+
+    /// <summary>Disables a button while its request runs.</summary>
+    public static void BusyBtn(Control button, bool busy) => button.IsEnabled = !busy;
+
+    /// <summary>A service status pill in its group colour, or null when there is nothing to show.</summary>
+    public static Control? StatusPill(string type, string label, uint argb)
+    {
+        var text = string.Join(" · ", new[] { type, label }.Where(x => x != ""));
+        if (text == "") return null;
+        return new Border
+        {
+            Background = Panel,
+            BorderBrush = B(argb),
+            BorderThickness = new Thickness(1),
+            CornerRadius = new CornerRadius(12),
+            Padding = new Thickness(12, 8, 12, 8),
+            Child = new TextBlock { Text = text, FontSize = 14, Foreground = B(argb), TextWrapping = TextWrapping.Wrap },
+        };
+    }
+
     public static CheckBox Consent(string label) =>
         new()
         {
@@ -492,6 +525,37 @@ internal static class CabKit
         // on it; this must run after the window is created.
         stack.Children.Add(buttonsOf(win));
         return win;
+    }
+
+    public sealed class DialogRef
+    {
+        public ScrollViewer Scroll = new();
+        public StackPanel Body = new();
+    }
+
+    /// <summary>Opens a dialog whose scrolling body the caller fills after it is shown.</summary>
+    public static DialogRef ModalDialog(TopLevel owner, string title, bool resizable, bool fixedContentHeight)
+    {
+        var d = new DialogRef();
+        d.Scroll.Content = d.Body;
+        if (fixedContentHeight) d.Scroll.Height = 480;
+        var win = DialogShell(owner, title, d.Scroll, w =>
+        {
+            var close = SmallButton(L("hb_cab_close"));
+            close.Click += (_, _) => w.Close();
+            return new StackPanel { Orientation = Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Right, Children = { close } };
+        });
+        win.CanResize = resizable;
+        win.ShowDialog((Window)owner);
+        return d;
+    }
+
+    /// <summary>Stops or restores scrolling of a dialog body.</summary>
+    public static void BlockScroll(ScrollViewer scroll, bool block)
+    {
+        var v = block ? ScrollBarVisibility.Disabled : ScrollBarVisibility.Auto;
+        scroll.VerticalScrollBarVisibility = v;
+        scroll.HorizontalScrollBarVisibility = v;
     }
 
     /// <summary>Compact dialog button: red primary / outline secondary.</summary>

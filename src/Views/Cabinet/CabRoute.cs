@@ -35,5 +35,20 @@ namespace TelriRel.Views.Cabinet
         /// content in separate arrays are not equal.
         /// </summary>
         public record NewsViewer(string NewsId,string Title,byte[] Bytes) : CabRoute;
+
+        public record TopUpRu() : CabRoute;
+        public record Promo() : CabRoute;
+        public record ActiveServices() : CabRoute;
+        public record AutoPay() : CabRoute;
+        public record ActivePortBalances() : CabRoute;
+        public record Configure() : CabRoute;
+        public record ReadyConfiguration() : CabRoute;
+        public record TransferKeys() : CabRoute;
+        public record VpnDevices() : CabRoute;
+        public record PersonalPage() : CabRoute;
+        public record PasswordManager() : CabRoute;
+        public record ManagementApp() : CabRoute;
+        public record Stats() : CabRoute;
+        public record Referral() : CabRoute;
     }
 }

@@ -200,7 +200,7 @@ internal partial class CabinetWindow : HbPage
         if (JStr(item, "expire") != "")
             info.Inner.Children.Add(CabKit.Line(L("hb_cab_paid_till", JStr(item, "expire")), 15, false, false));
         body.Children.Add(info.Root);
-        body.Children.Add(CabKit.CabButton(L("hb_cab_rename"), true, false, () => RenameService(item, usi, ct)));
+        body.Children.Add(CabKit.CabButton(L("hb_cab_rename"), true, false, () => Rename(ct, item, usi)));
 
         string subUrl = JStr(item, "subscription_url");
         // The subscription's display name uses the custom label, otherwise the "title" field,
@@ -214,8 +214,8 @@ internal partial class CabinetWindow : HbPage
             sub.Inner.Children.Add(new TextBlock { Text = subUrl, FontSize = 13, Foreground = CabKit.Snow, TextWrapping = TextWrapping.Wrap });
             body.Children.Add(sub.Root);
             body.Children.Add(CabKit.CabButton(L("hb_cab_add_vpn"), false, false, () => ImportSubscription(subUrl, subRemarks)));
-            body.Children.Add(CabKit.CabButton(L("hb_cab_copy_link"), true, false, () => CopyLink(subUrl)));
-            body.Children.Add(CabKit.CabButton(L("hb_cab_show_qr"), true, false, () => ShowQr(subUrl, subRemarks)));
+            body.Children.Add(CabKit.CabButton(L("hb_cab_copy_link"), true, false, () => Copy(subUrl)));
+            body.Children.Add(CabKit.CabButton(L("hb_cab_show_qr"), true, false, () => PostQr(subUrl)));
         }
         else
         {
@@ -227,13 +227,13 @@ internal partial class CabinetWindow : HbPage
         var how = CabKit.Card(L("hb_cab_how"), null);
         how.Inner.Children.Add(CabKit.Line(L("hb_cab_how_steps"), 15, false, false));
         body.Children.Add(how.Root);
-        body.Children.Add(CabKit.CabButton(L("hb_cab_delete_service"), false, true, () => DeleteService(item, usi, ct)));
+        body.Children.Add(CabKit.CabButton(L("hb_cab_delete_service"), false, true, () => Delete(ct, usi)));
         body.Children.Add(CabKit.CabButton(L("hb_cab_to_services"), true, false, Pop));
 
         // With HB_CAB_QR=1 the QR opens automatically; it is posted so that it runs after this
         // method has finished building the screen.
         if (Environment.GetEnvironmentVariable("HB_CAB_QR") == "1" && subUrl != "")
-            Dispatcher.UIThread.Post(() => ShowQr(subUrl, subRemarks));
+            Dispatcher.UIThread.Post(() => PostQr(subUrl));
     }
 
     private static string L(string key, params object[] args) => T.S(key, args);
@@ -331,6 +331,16 @@ internal partial class CabinetWindow : HbPage
         Render();
     }
 
+    /// <summary>The screen last shown through the ScreenRef overload of Push.</summary>
+    private CabKit.ScreenRef? S;
+
+    /// <summary>Shows a screen built outside the route switch; the route stack is left unchanged.</summary>
+    private void Push(CabKit.ScreenRef s)
+    {
+        S = s;
+        host.Child = s.Root;
+    }
+
     private void Pop()
     {
         // The bottom route is never removed, so Render's stack[^1] always has a route to show.
@@ -379,6 +389,7 @@ internal partial class CabinetWindow : HbPage
                 CabRoute.Plans => PlansScreen(ct),
                 CabRoute.Balance => BalanceScreen(ct),
                 CabRoute.Payments => PaymentsScreen(ct),
+                CabRoute.TopUpRu => TopUpScreen(),
                 CabRoute.Notifications => NotificationsScreen(ct),
                 CabRoute.Referrals => ReferralsScreen(ct),
                 CabRoute.Help => HelpScreen(ct),

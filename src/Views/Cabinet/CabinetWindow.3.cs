@@ -246,7 +246,7 @@ namespace TelriRel.Views.Cabinet
             // screen runs at most one poll loop.
             bool busy = false, waiting = false;
             // openBtn is declared before it is assigned so that its own handler can refer to it.
-            Button? openBtn = null;
+            Control? openBtn = null;
             openBtn = CabKit.CabButton(L("hb_cab_tg_open"), false, false, () => Fire(async () =>
             {
                 if (busy) return;
@@ -269,7 +269,7 @@ namespace TelriRel.Views.Cabinet
                         waitBox.Children.Clear();
                         waitBox.Children.Add(CabKit.Line(L("hb_cab_tg_waiting"), 15));
                         waitBox.Children.Add(CabKit.CabButton(L("hb_cab_tg_retry"), true, false,
-                            () => { try { UrlOpener.Open(url, Host.StorageProvider); } catch { } }));
+                            () => { try { CabKit.OpenHttps(url); } catch { } }));
                         // The loop gets the ct passed to this screen, so cancelling that token
                         // stops the polling. Once waiting is true, the finally block no longer
                         // re-enables openBtn, and it stays disabled.

@@ -229,7 +229,7 @@ internal partial class CabinetWindow : HbPage
                 {
                     if (res.Success)
                     {
-                        await Login();
+                        OnLoggedIn();
                     }
                     else
                     {

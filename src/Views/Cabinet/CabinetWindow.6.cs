@@ -75,7 +75,7 @@ namespace TelriRel.Views.Cabinet
                     // Set before the UI update so repeat clicks and the bar actions are ignored
                     // from this point on.
                     waiting = true;
-                    _ = Ui(ct, delegate
+                    Ui(ct, delegate
                     {
                         ((InputElement)openBtn!).IsEnabled = false;
                         waitBox!.Children.Add(CabKit.Line(L("hb_cab_tg_wait"), 15, true, true));
@@ -105,6 +105,17 @@ namespace TelriRel.Views.Cabinet
             });
         }
 
+        /// <summary>Adds a row with a back button and one labelled action to the current screen.</summary>
+        void CancelBar(string label, Action onAction, Action onBack)
+        {
+            var row = new Grid { ColumnDefinitions = new ColumnDefinitions("*,*"), ColumnSpacing = 8 };
+            var back = CabKit.CabButton(L("hb_cab_back"), true, false, onBack);
+            var act = CabKit.CabButton(label, true, false, onAction);
+            Grid.SetColumn(act, 1);
+            row.Children.Add(back); row.Children.Add(act);
+            S.Body.Children.Add(row);
+        }
+
         /// <summary>
         /// Confirms an email binding. addr comes from the caller and is sent along with the typed
         /// code.
@@ -115,10 +126,10 @@ namespace TelriRel.Views.Cabinet
             CabKit.ScreenRef s = S;
             // Logging out and restarting the binding are both ignored while the verify request is
             // in flight.
-            CancelBar(L("hb_cab_logout"), delegate { if (!busy) FullLogout(); }, delegate { if (!busy) Push(new CabRoute.BindEmailFresh()); });
+            CancelBar(L("hb_cab_logout"), delegate { if (!busy) OnLogout(); }, delegate { if (!busy) Push(new CabRoute.BindEmailFresh()); });
             s.Section(L("hb_cab_bind_title"));
             s.Body.Children.Add(CabKit.Line(L("hb_cab_bind_desc"), 16, false, true));
-            Avalonia.Controls.TextBox code = CabKit.InputBox(L("hb_cab_code_ph"));
+            Avalonia.Controls.TextBox code = CabKit.Input(L("hb_cab_code_ph"));
             s.Body.Children.Add(code);
             s.Body.Children.Add(CabKit.CabButton(L("hb_cab_continue"), false, false, () => Fire(async () =>
             {

@@ -25,13 +25,32 @@ namespace TelriRel.Views.Cabinet;
 
 internal partial class CabinetWindow : HbPage
 {
+    /// <summary>Collapse flags of the dashboard's service groups: [0] blocked, [1] active.</summary>
+    private readonly bool[] serviceGroupCollapsed = new bool[2];
+
+    private sealed record CabAccount(string FullLogin);
+
+    /// <summary>The signed-in account as the dashboard data names it, or null before it is loaded.</summary>
+    private CabAccount? Account => JStr(JObj(dashPrefill?["user"]), "email", "login") is var l && l != "" ? new CabAccount(l) : null;
+
+    private static uint GroupColorArgb(string group) => group switch
+    {
+        "active" => 0xFF00E676,
+        "partner" => 0xFFFBBF24,
+        "blocked" => 0xFFFF2E3F,
+        _ => 0xFFF2F5FA
+    };
+
+    /// <summary>Shows the QR of the subscription link that the dashboard data carries.</summary>
+    private void ShowCurrentQr() => PostQr(JStr(JObj(dashPrefill), "subscription_url"));
+
     // ----- dashboard -----
     private async Task RenderDashboard()
     {
         // Both values are captured before the await, so the reply is checked against the state
         // that existed when the request started, not the state when it returns.
         object? tag = liveTag; string? tok = token;
-        var s = CabKit.BuildScreen(L("hb_cab_dashboard"));
+        var s = CabKit.Screen(L("hb_cab_dashboard"), onBack: Pop);
         Push(s);
         s.SetBusy(true);
         HbApiResult res = await HbApiClient.Request("GET", "dashboard", token: tok);
@@ -62,7 +81,7 @@ internal partial class CabinetWindow : HbPage
     /// </summary>
     private void RenderDashboardData()
     {
-        var s = CabKit.BuildScreen(L("hb_cab_dashboard"));
+        var s = CabKit.Screen(L("hb_cab_dashboard"), onBack: Pop);
         Push(s);
         var summary = dashPrefill;
         var news = JArr(summary?["news_items"]);
@@ -289,9 +308,14 @@ internal partial class CabinetWindow : HbPage
     private async Task RenderServices()
     {
         object? tag = liveTag; string? tok = token;
-        var s = CabKit.BuildScreen(L("hb_cab_subscriptions_title"));
+        var s = CabKit.Screen(L("hb_cab_subscriptions_title"), onBack: Pop);
         Push(s);
         s.SetBusy(true);
+        await LoadServices(s, tag, tok);
+    }
+
+    private async Task LoadServices(CabKit.ScreenRef s, object? tag, string? tok)
+    {
         HbApiResult res = await HbApiClient.Request("GET", "services", token: tok);
         // The lambda is async so that it can await the error dialog, and exceptions inside it are
         // swallowed by the catch below.
@@ -346,8 +370,8 @@ internal partial class CabinetWindow : HbPage
     {
         // The cancellation token is captured here, and every UI update below goes through Ui(ct,
         // …) with it.
-        string? tok = token; var ct = liveCts.Token;
-        var s = CabKit.BuildScreen(L("hb_cab_add_funds_page"));
+        string? tok = token; var ct = screenCts!.Token;
+        var s = CabKit.Screen(L("hb_cab_add_funds_page"), onBack: Pop);
         Push(s);
         // These header texts stay visible until applySnapshot replaces them with the balance and
         // forecast values.

@@ -22,6 +22,14 @@ namespace TelriRel.Views.Cabinet
 {
     internal partial class CabinetWindow : HbPage
     {
+        private CabinetWindow _host => this;
+        private CabinetWindow _kit => this;
+        private System.Threading.CancellationToken ct => screenCts?.Token ?? System.Threading.CancellationToken.None;
+
+        /// <summary>The last billing summary that LoadCabBalance received.</summary>
+        private System.Text.Json.Nodes.JsonObject? billingSnapshot;
+
+        private System.Text.Json.Nodes.JsonObject BillingSnapshotTrimmedOrNull() => billingSnapshot ?? new System.Text.Json.Nodes.JsonObject();
         private async Task Hb_OpenSupportBot_Internal()
         {
             var snap = _kit.BillingSnapshotTrimmedOrNull();

@@ -17,6 +17,7 @@ using System.Text.Json.Nodes;
 using System.Threading;
 using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Input;
 using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Threading;
@@ -39,7 +40,7 @@ internal partial class CabinetWindow : HbPage
     /// without new data goes down the fetch-first path.
     /// </summary>
     private System.Text.Json.Nodes.JsonObject? dashPrefill;
-    private readonly HbSession session;
+    private readonly HbSession session = new();
     private readonly MainWindow main;
     /// <summary>
     /// Session token; screens copy it into a local before starting a request, so that request keeps
@@ -47,7 +48,7 @@ internal partial class CabinetWindow : HbPage
     /// </summary>
     private string? token;
     private readonly List<CabRoute> stack = new();
-    private readonly Border host;
+    private readonly Border host = new();
     private CancellationTokenSource? screenCts;
 
     private Control PlansScreen(CancellationToken ct)
@@ -285,10 +286,10 @@ internal partial class CabinetWindow : HbPage
                         {
                             // The send button is marked busy while the report request runs and
                             // reset once it returns.
-                            CabKit.BusyBtn(issue.Inner.Children.OfType<Button>().First(), true);
+                            CabKit.BusyBtn(issue.Inner.Children.OfType<Border>().First(), true);
                             var sr = await HbApiClient.Request("POST", "support/reports",
                                 new Dictionary<string, object?> { ["message"] = HbApiClient.JStr(new JsonObject(), "x") }, token, CancellationToken.None);
-                            CabKit.BusyBtn(issue.Inner.Children.OfType<Button>().First(), false);
+                            CabKit.BusyBtn(issue.Inner.Children.OfType<Border>().First(), false);
                             // The outcome is always shown in the dialog: a hint text on success,
                             // otherwise the server message or a generic failure text.
                             await CabKit.ErrorDialog(Host, sr.Success ? L("hb_cab_help_hint") : (sr.ErrorMessage ?? L("hb_cab_request_failed")));
@@ -321,7 +322,7 @@ internal partial class CabinetWindow : HbPage
             var hTok = token;
             Fire(async () =>
             {
-                var b = await HbApiClient.Request("GET", "balance", null, hTok, CancellationToken.None);
+                var b = await HbApiClient.Request("GET", "dashboard", null, hTok, CancellationToken.None);
                 await Host.Dispatcher.InvokeAsync(async () =>
                 {
                     if (!ReferenceEquals(liveTag, hTag)) return;
@@ -336,13 +337,13 @@ internal partial class CabinetWindow : HbPage
                             // user object has an email or login; only then is the dashboard
                             // rendered again.
                             if (HbApiClient.JArr(p["nodes"]).Count > 0 || HbApiClient.JStr(user, "email", "login") != "")
-                            { Render(DashboardScreen(CancellationToken.None)); return; }
+                            { dashPrefill = p; Render(); return; }
                         }
                         catch { }
                     }
                     // Any other outcome, including a failed request or a parse exception, replaces
                     // the view with the login screen, not appending it to the history.
-                    Render(LoginScreen(CancellationToken.None), append: false);
+                    host.Child = LoginScreen();
                 });
             });
             return s0.Root;
@@ -535,6 +536,36 @@ internal partial class CabinetWindow : HbPage
     private static JsonObject JObj(JsonNode? n) => HbApiClient.JObj(n);
     private static JsonArray JArr(JsonNode? n) => HbApiClient.JArr(n);
     private static string JStr(JsonObject o, params string[] names) => HbApiClient.JStr(o, names);
+    private static bool JBool(JsonObject? o, string name) => o != null && HbApiClient.JStr(o, name).Equals("true", StringComparison.OrdinalIgnoreCase);
+    private static int JInt(JsonObject? o, string name) => o != null && int.TryParse(HbApiClient.JStr(o, name), out var v) ? v : 0;
+
+    /// <summary>Fills the balance and forecast blocks from a billing snapshot.</summary>
+    private static void ApplyBalanceBlockUi(JsonObject bal, TextBlock balanceText, TextBlock forecastText)
+    {
+        balanceText.Text = L("hb_cab_rub", JStr(bal, "balance"));
+        forecastText.Text = L("hb_cab_bal_forecast", JStr(bal, "forecast"));
+    }
+
+    /// <summary>Fetches the billing summary and writes it into the balance blocks of screen s.</summary>
+    private async System.Threading.Tasks.Task LoadCabBalance(CabKit.ScreenRef s, string? tok, TextBlock balanceText, TextBlock forecastText)
+    {
+        var r = await HbApiClient.Request("GET", "billing/summary", null, tok, CancellationToken.None);
+        Dispatcher.UIThread.Post(() =>
+        {
+            s.SetBusy(false);
+            if (!r.Success && r.Status == 401) { OnSessionLost(true); return; }
+            if (!r.Success) return;
+            billingSnapshot = JObj(r.Data);
+            ApplyBalanceBlockUi(billingSnapshot, balanceText, forecastText);
+        });
+    }
+
+    /// <summary>The top-up route shows the payment page built by RenderPayments.</summary>
+    private Control TopUpScreen()
+    {
+        RenderPayments();
+        return S!.Root;
+    }
 
     /// <summary>
     /// Returns the name with its regional flag split off plus the flag bitmap when both the split
