@@ -1,0 +1,147 @@
+/*
+ * The window jobs, run headless on the real App: the start, the server list with its tabs and
+ * search, every page and window opening with its text, a server editor's save and the cabinet's
+ * demo data.
+ */
+using System.Text.RegularExpressions;
+using Avalonia.Controls;
+using Avalonia.Headless.XUnit;
+using Avalonia.Interactivity;
+using Avalonia.Threading;
+using Avalonia.VisualTree;
+using TelriRel.Services;
+using TelriRel.Views.Cabinet;
+using TelriRel.Views.Connection;
+using TelriRel.Views.Servers;
+using TelriRel.Views.Settings;
+
+namespace TelriRel.Tests;
+
+public class UiTests
+{
+    const string Links = "vless://0b6c1a1e-1111-2222-3333-444455556666@nl.example.com:443?type=ws#NL%20Amsterdam\n"
+        + "trojan://secret@de.example.com:443?security=tls#DE%20Frankfurt";
+
+    static MainWindow Start()
+    {
+        var dir = Path.Combine(Environment.GetEnvironmentVariable("XDG_CONFIG_HOME")!, "TelriRel");
+        if (Directory.Exists(dir)) Directory.Delete(dir, true);
+        HbSettings.Reload();
+        HbSettings.SetString("pref_language", "en");
+        var main = new MainWindow();
+        main.Show();
+        Dispatcher.UIThread.RunJobs();
+        return main;
+    }
+
+    static List<string> Texts(Control root)
+    {
+        Dispatcher.UIThread.RunJobs();
+        return root.GetVisualDescendants().OfType<TextBlock>().Select(t => t.Text ?? "").Where(t => t.Length > 0).ToList();
+    }
+
+    [AvaloniaFact]
+    public void StartShowsServerScreen()
+    {
+        var main = Start();
+        Assert.Equal("TelriRel", main.Title);
+        Assert.NotNull(main.Icon);
+        Assert.Contains("Servers", Texts(main));
+    }
+
+    [AvaloniaFact]
+    public void ImportedServersFollowTabsAndSearch()
+    {
+        var vm = Start().VM;
+        vm.ImportText(Links);
+        Assert.Equal(["NL Amsterdam", "DE Frankfurt"], vm.Servers.Select(s => s.Remarks));
+        vm.ApplySearch("frank");
+        Assert.Equal(["DE Frankfurt"], vm.Servers.Select(s => s.Remarks));
+        vm.ApplySearch("");
+        HbSubs.UpsertByUrl("http://127.0.0.1:1/sub", "Other");
+        vm.ReloadAll();
+        vm.SwitchGroup(vm.Groups.IndexOf("Other"));
+        Assert.Empty(vm.Servers);
+    }
+
+    [AvaloniaFact]
+    public void EveryPageAndWindowOpensWithText()
+    {
+        var main = Start();
+        main.VM.ImportText(Links);
+        var guid = main.VM.Servers[0].Guid;
+        var sub = new SubWindow(main);
+        Func<Control>[] pages =
+        [
+            () => new SettingsWindow(), () => sub, () => new RoutingWindow(), () => new AssetWindow(),
+            () => new BackupWindow(main),
+            () => new AboutWindow(), () => new DevConsoleWindow(), () => new PerAppProxyWindow(), () => new LogWindow(),
+            () => new ConnectionPage(main.VM), () => new CabinetWindow(main),
+        ];
+        Func<Window>[] windows =
+        [
+            () => new SubEditWindow(sub, ""), () => new RoutingEditWindow(-1), () => new AssetUrlWindow(null, null),
+            () => new TranslatorsWindow(), () => new ServerVlessWindow(main, guid, false, ""),
+            () => new ServerCustomWindow(main, "", false, ""), () => new ServerChainWindow(main, "", false, ""),
+            () => new ServerGroupWindow(main, "", false, ""),
+        ];
+        var key = new Regex("^[a-z]+(_[a-z0-9]+)+$");
+        foreach (var make in pages)
+        {
+            var page = make();
+            main.Navigate(page);
+            var texts = Texts(page);
+            Assert.True(texts.Count > 0, page.GetType().Name);
+            Assert.DoesNotContain(texts, t => key.IsMatch(t));
+        }
+        foreach (var make in windows)
+        {
+            var w = make();
+            w.Show();
+            var texts = Texts(w);
+            Assert.True(texts.Count > 0, w.GetType().Name);
+            Assert.DoesNotContain(texts, t => key.IsMatch(t));
+            w.Close();
+        }
+    }
+
+    [AvaloniaFact]
+    public void ServerEditorSavesChangedRemarks()
+    {
+        var main = Start();
+        main.VM.ImportText(Links);
+        var guid = main.VM.Servers[1].Guid;
+        main.DevOpenEditor(guid);
+        Dispatcher.UIThread.RunJobs();
+        var editor = main.GetVisualDescendants().OfType<TextBox>().First(b => b.Text == "Frankfurt");
+        editor.Text = "Berlin";
+        Dispatcher.UIThread.RunJobs();
+        main.GetVisualDescendants().OfType<Button>().First(b => ToolTip.GetTip(b) as string == T.S("acc_save"))
+            .RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        Dispatcher.UIThread.RunJobs();
+        var store = new ProfileStore();
+        store.Load();
+        var saved = store.Profiles.Single(p => p.Guid == guid);
+        Assert.Equal(("DE Berlin", "secret", "de.example.com"), (saved.Remarks, saved.Password, saved.Server));
+    }
+
+    [AvaloniaFact]
+    public async Task CabinetDemoShowsDashboardData()
+    {
+        var main = Start();
+        Environment.SetEnvironmentVariable("HB_CAB_DEMO", "1");
+        Environment.SetEnvironmentVariable("HB_CAB_LOGIN", "demo@example.com:secret");
+        try
+        {
+            var cab = new CabinetWindow(main);
+            main.Navigate(cab);
+            for (int i = 0; i < 50 && !Texts(cab).Any(t => t.Contains("Франция")); i++) await Task.Delay(50);
+            Assert.Contains(Texts(cab), t => t.Contains("Франция"));
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("HB_CAB_DEMO", null);
+            Environment.SetEnvironmentVariable("HB_CAB_LOGIN", null);
+        }
+    }
+}
