@@ -50,6 +50,15 @@ public class UiTests
     }
 
     [AvaloniaFact]
+    public void AboutShowsCoreVersion()
+    {
+        var main = Start();
+        var about = new AboutWindow();
+        main.Navigate(about);
+        Assert.Contains(Texts(about), t => t.Contains("1.8.24"));
+    }
+
+    [AvaloniaFact]
     public void ImportedServersFollowTabsAndSearch()
     {
         var vm = Start().VM;

@@ -1,0 +1,118 @@
+/*
+ * Config building for stored chains and groups, the core runner against the stand-in core of
+ * stubs/, and WebDAV backup against lighttpd's WebDAV module.
+ */
+using System.Net;
+using System.Net.Sockets;
+using System.Text.Json.Nodes;
+using TelriRel.Models;
+using TelriRel.Services;
+
+namespace TelriRel.Tests;
+
+public class CoreTests
+{
+    static ProfileStore Fresh(params string[] links)
+    {
+        var dir = ProfileStore.Dir;
+        if (Directory.Exists(dir)) Directory.Delete(dir, true);
+        HbSettings.Reload();
+        var store = new ProfileStore();
+        foreach (var l in links) store.EncodeServerConfig("", LinkParser.ParseLine(l)!);
+        return store;
+    }
+
+    static JsonNode Built(ProfileStore store, Profile p)
+    {
+        var guid = store.EncodeServerConfig("", p);
+        var (ok, text, err) = XrayConfigBuilder.BuildForGuid(store, guid);
+        Assert.True(ok, err);
+        return JsonNode.Parse(text)!;
+    }
+
+    [Fact]
+    public void ChainDialsThroughEachHopAndGroupBalancesMembers()
+    {
+        var store = Fresh("trojan://a@a.example.com:443?security=tls#A", "trojan://b@b.example.com:443?security=tls#B");
+        var chain = Built(store, new Profile { ConfigType = "PROXYCHAIN", Remarks = "AB", ProxyChainProfiles = "A,B" });
+        var hops = chain["outbounds"]!.AsArray().Where(o => o!["protocol"]!.GetValue<string>() == "trojan").ToList();
+        Assert.Equal(["b.example.com", "a.example.com"], hops.Select(o => o!["settings"]!["servers"]![0]!["address"]!.GetValue<string>()));
+        Assert.Equal("proxy-1", hops[0]!["streamSettings"]!["sockopt"]!["dialerProxy"]!.GetValue<string>());
+
+        var group = Built(store, new Profile { ConfigType = "POLICYGROUP", Remarks = "G", PolicyGroupType = "3" });
+        var balancer = group["routing"]!["balancers"]![0]!;
+        Assert.Equal("roundRobin", balancer["strategy"]!["type"]!.GetValue<string>());
+        Assert.Equal(2, group["outbounds"]!.AsArray().Count(o => o!["tag"]!.GetValue<string>().StartsWith("proxy-")));
+    }
+
+    [Fact]
+    public async Task RunnerStartsCoreThatRelaysAndReportsBadConfigs()
+    {
+        var store = Fresh();
+        var cfg = Path.Combine(ProfileStore.Dir, "config.json");
+        File.WriteAllText(cfg, Built(store, LinkParser.ParseLine("trojan://a@a.example.com:443?security=tls#A")!).ToJsonString());
+        using var http = new LocalHttp();
+        using (var runner = new XrayRunner())
+        {
+            runner.Start(cfg);
+            LocalHttp.WaitForPort(10809);
+            using var client = new HttpClient(new HttpClientHandler { Proxy = new WebProxy("http://127.0.0.1:10809") });
+            Assert.StartsWith("{", await client.GetStringAsync(http.Url("update-same.json")));
+            runner.Stop();
+            Assert.False(runner.IsRunning);
+        }
+
+        var bad = Path.Combine(ProfileStore.Dir, "bad.json");
+        File.WriteAllText(bad, "{\"outbounds\": []}");
+        using (var runner = new XrayRunner())
+        {
+            var exited = new TaskCompletionSource();
+            runner.Exited += () => exited.TrySetResult();
+            runner.Start(bad);
+            await exited.Task.WaitAsync(TimeSpan.FromSeconds(10));
+            Assert.Contains("Failed to start", runner.LogTail(300));
+        }
+
+        var taken = new TcpListener(IPAddress.Loopback, 10808);
+        taken.Start();
+        try
+        {
+            using var runner = new XrayRunner();
+            var exited = new TaskCompletionSource();
+            runner.Exited += () => exited.TrySetResult();
+            runner.Start(cfg);
+            await exited.Task.WaitAsync(TimeSpan.FromSeconds(10));
+            Assert.True(runner.BindFailed);
+            Assert.Equal(10808, runner.BindPort);
+        }
+        finally { taken.Stop(); }
+    }
+
+    [Fact]
+    public async Task BackupGoesToWebDavAndComesBack()
+    {
+        var store = Fresh("trojan://a@a.example.com:443?security=tls#A");
+        var root = Directory.CreateTempSubdirectory("dav").FullName;
+        var dav = new System.Diagnostics.ProcessStartInfo("lighttpd") { RedirectStandardError = true, RedirectStandardOutput = true };
+        foreach (var a in new[] { "-D", "-f", Path.Combine(AppContext.BaseDirectory, "data", "webdav.conf") }) dav.ArgumentList.Add(a);
+        dav.Environment["DAV_ROOT"] = root;
+        using var server = System.Diagnostics.Process.Start(dav)!;
+        try
+        {
+            LocalHttp.WaitForPort(8766);
+            var cfg = new HbWebDavConfig { BaseUrl = "http://127.0.0.1:8766", RemoteBasePath = "/telrirel" };
+            var zip = HbBackup.BackupToTemp()!;
+            Assert.True(await HbWebDav.UploadAsync(cfg, zip, "backup.zip"));
+            Assert.True(File.Exists(Path.Combine(root, "telrirel", "backup.zip")));
+
+            store.RemoveServer(store.Profiles[0].Guid);
+            var back = Path.Combine(root, "back.zip");
+            Assert.True(await HbWebDav.DownloadAsync(cfg, "backup.zip", back));
+            Assert.True(HbBackup.RestoreFromZip(back));
+            store.Load();
+            Assert.Equal("A", Assert.Single(store.Profiles).Remarks);
+            Assert.False(await HbWebDav.DownloadAsync(cfg, "missing.zip", back));
+        }
+        finally { server.Kill(); }
+    }
+}
