@@ -96,11 +96,13 @@ public class CoreTests
         var dav = new System.Diagnostics.ProcessStartInfo("lighttpd") { RedirectStandardError = true, RedirectStandardOutput = true };
         foreach (var a in new[] { "-D", "-f", Path.Combine(AppContext.BaseDirectory, "data", "webdav.conf") }) dav.ArgumentList.Add(a);
         dav.Environment["DAV_ROOT"] = root;
+        var port = LocalHttp.FreePort();
+        dav.Environment["DAV_PORT"] = port.ToString();
         using var server = System.Diagnostics.Process.Start(dav)!;
         try
         {
-            LocalHttp.WaitForPort(8766);
-            var cfg = new HbWebDavConfig { BaseUrl = "http://127.0.0.1:8766", RemoteBasePath = "/telrirel" };
+            LocalHttp.WaitForPort(port);
+            var cfg = new HbWebDavConfig { BaseUrl = $"http://127.0.0.1:{port}", RemoteBasePath = "/telrirel" };
             var zip = HbBackup.BackupToTemp()!;
             Assert.True(await HbWebDav.UploadAsync(cfg, zip, "backup.zip"));
             Assert.True(File.Exists(Path.Combine(root, "telrirel", "backup.zip")));

@@ -74,6 +74,20 @@ public class UiTests
     }
 
     [AvaloniaFact]
+    public async Task PingFillsLatencyAndSortsFailuresLast()
+    {
+        var vm = Start().VM;
+        using var http = new LocalHttp();
+        vm.ImportText($"socks://127.0.0.1:{LocalHttp.FreePort()}#Closed\nsocks://127.0.0.1:{http.Port}#Open");
+        await vm.TestAllAsync();
+        Dispatcher.UIThread.RunJobs();
+        Assert.True(vm.Servers.Single(s => s.Remarks == "Open").IsLatencyOk);
+        Assert.Equal("-1 ms", vm.Servers.Single(s => s.Remarks == "Closed").LatencyText);
+        vm.SortByTest();
+        Assert.Equal(["Open", "Closed"], vm.Servers.Select(s => s.Remarks));
+    }
+
+    [AvaloniaFact]
     public void EveryPageAndWindowOpensWithText()
     {
         var main = Start();
