@@ -14,9 +14,7 @@ public class CoreTests
 {
     static ProfileStore Fresh(params string[] links)
     {
-        var dir = ProfileStore.Dir;
-        if (Directory.Exists(dir)) Directory.Delete(dir, true);
-        HbSettings.Reload();
+        TestApp.ResetSettings();
         var store = new ProfileStore();
         foreach (var l in links) store.EncodeServerConfig("", LinkParser.ParseLine(l)!);
         return store;
@@ -93,12 +91,10 @@ public class CoreTests
     {
         var store = Fresh("trojan://a@a.example.com:443?security=tls#A");
         var root = Directory.CreateTempSubdirectory("dav").FullName;
-        var dav = new System.Diagnostics.ProcessStartInfo("lighttpd") { RedirectStandardError = true, RedirectStandardOutput = true };
-        foreach (var a in new[] { "-D", "-f", Path.Combine(AppContext.BaseDirectory, "data", "webdav.conf") }) dav.ArgumentList.Add(a);
-        dav.Environment["DAV_ROOT"] = root;
         var port = LocalHttp.FreePort();
-        dav.Environment["DAV_PORT"] = port.ToString();
-        using var server = System.Diagnostics.Process.Start(dav)!;
+        var data = Path.Combine(AppContext.BaseDirectory, "data");
+        using var server = LocalHttp.Start("lighttpd", data, new() { ["DAV_ROOT"] = root, ["DAV_PORT"] = port.ToString() },
+            "-D", "-f", Path.Combine(data, "webdav.conf"));
         try
         {
             LocalHttp.WaitForPort(port);

@@ -8,6 +8,7 @@ using System.Net.Sockets;
 using System.Runtime.CompilerServices;
 using Avalonia;
 using Avalonia.Headless;
+using TelriRel.Services;
 
 [assembly: AvaloniaTestApplication(typeof(TelriRel.Tests.TestApp))]
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -19,6 +20,13 @@ public static class TestApp
     [ModuleInitializer]
     internal static void UseOwnSettings() =>
         Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Directory.CreateTempSubdirectory("telrirel-tests").FullName);
+
+    /// <summary>Empties the settings folder of this process and drops the cached settings.</summary>
+    public static void ResetSettings()
+    {
+        if (Directory.Exists(ProfileStore.Dir)) Directory.Delete(ProfileStore.Dir, true);
+        HbSettings.Reload();
+    }
 
     public static AppBuilder BuildAvaloniaApp() =>
         AppBuilder.Configure<App>().UseHeadless(new AvaloniaHeadlessPlatformOptions());
@@ -52,18 +60,17 @@ public sealed class LocalHttp : IDisposable
 
     public LocalHttp()
     {
-        server = Start("python3", Path.Combine(AppContext.BaseDirectory, "data"),
+        server = Start("python3", Path.Combine(AppContext.BaseDirectory, "data"), null,
             "-m", "http.server", Port.ToString(), "--bind", "127.0.0.1");
         WaitForPort(Port);
     }
 
-    public static Process Start(string exe, string dir, params string[] args)
+    public static Process Start(string exe, string dir, Dictionary<string, string>? env, params string[] args)
     {
         var psi = new ProcessStartInfo(exe) { WorkingDirectory = dir, RedirectStandardOutput = true, RedirectStandardError = true };
         foreach (var a in args) psi.ArgumentList.Add(a);
+        foreach (var (k, v) in env ?? []) psi.Environment[k] = v;
         var p = Process.Start(psi)!;
-        p.OutputDataReceived += (_, _) => { };
-        p.ErrorDataReceived += (_, _) => { };
         p.BeginOutputReadLine();
         p.BeginErrorReadLine();
         return p;

@@ -24,9 +24,7 @@ public class UiTests
 
     static MainWindow Start()
     {
-        var dir = Path.Combine(Environment.GetEnvironmentVariable("XDG_CONFIG_HOME")!, "TelriRel");
-        if (Directory.Exists(dir)) Directory.Delete(dir, true);
-        HbSettings.Reload();
+        TestApp.ResetSettings();
         HbSettings.SetString("pref_language", "en");
         var main = new MainWindow();
         main.Show();
