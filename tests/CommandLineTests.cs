@@ -33,8 +33,9 @@ public class CommandLineTests : IClassFixture<LocalHttp>
     [Fact]
     public void TabsImportsAndListsServersByGroup()
     {
-        var (_, output, _) = cli.Run("--tabs", Vless + "\n" + Trojan);
-        Assert.Contains("n=2", output);
+        var (_, output, _) = cli.Run("--tabs", Vless + "\n" + Trojan + "\ntrojan://p@s2.test.lan:443?security=tls#Office-two");
+        Assert.Contains("n=3", output);
+        Assert.Contains("  Office-two <TROJAN tcp>", output);
         Assert.Contains("[NL] Amsterdam <VLESS ws>", output);
         Assert.Contains("[DE] Frankfurt <TROJAN tcp>", output);
         // The import is stored: a second run without text lists the same servers.

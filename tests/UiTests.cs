@@ -9,6 +9,7 @@ using Avalonia.Headless.XUnit;
 using Avalonia.Interactivity;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
+using TelriRel.Models;
 using TelriRel.Services;
 using TelriRel.Views.Cabinet;
 using TelriRel.Views.Connection;
@@ -144,6 +145,23 @@ public class UiTests
         store.Load();
         var saved = store.Profiles.Single(p => p.Guid == guid);
         Assert.Equal(("DE Berlin", "secret", "de.example.com"), (saved.Remarks, saved.Password, saved.Server));
+    }
+
+    [AvaloniaFact]
+    public void ChainEditorSaveReturnsToTheList()
+    {
+        var main = Start();
+        main.VM.ImportText(Links);
+        var chain = new Profile { ConfigType = "PROXYCHAIN", Remarks = "Chain", ProxyChainProfiles = "NL Amsterdam,DE Frankfurt" };
+        var guid = main.VM.Store.EncodeServerConfig("", chain);
+        main.VM.ReloadAll();
+        main.DevOpenEditor(guid);
+        Dispatcher.UIThread.RunJobs();
+        Button Save() => main.GetVisualDescendants().OfType<Button>().FirstOrDefault(b => ToolTip.GetTip(b) as string == T.S("acc_save"))!;
+        Save().RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        Dispatcher.UIThread.RunJobs();
+        Assert.Null(Save());
+        Assert.Single(main.VM.Servers, s => s.Remarks == "Chain");
     }
 
     [AvaloniaFact]

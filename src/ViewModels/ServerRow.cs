@@ -38,7 +38,8 @@ public class ProfileRow : INotifyPropertyChanged
         Guid = p.Guid;
         Remarks = p.Remarks ?? "";
         HasFlag = HbServerUtil.TrySplitFlag(Remarks, out var code, out var rest);
-        if (HasFlag) { FlagCode = code; RemarksRest = rest; }
+        RemarksRest = rest;
+        if (HasFlag) FlagCode = code;
         var net = p.ConfigType is "VMESS" or "VLESS" or "TROJAN" && !string.IsNullOrEmpty(p.Network) ? " " + p.Network : "";
         TypeDescription = p.ConfigType + net;
         Statistics = HbServerUtil.IsComplexType(p.ConfigType) ? "" : HbServerUtil.GenerateDescription(p);

@@ -177,6 +177,6 @@ internal class ServerChainWindow : ServerEditorBase
         // whether the service was running when the editor opened.
         SavedGuid = store.EncodeServerConfig(editGuid, entry);
         RestartService = isRunning;
-        Close();
+        RequestClose();
     }
 }

@@ -128,7 +128,7 @@ namespace TelriRel.Views.Servers
             store.SetRaw(SavedGuid, content);
             // A restart is requested only when isRunning is set.
             RestartService = isRunning;
-            Close();
+            RequestClose();
         }
     }
 }

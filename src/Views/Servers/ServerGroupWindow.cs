@@ -178,7 +178,7 @@ namespace TelriRel.Views.Servers
 
             SavedGuid = store.EncodeServerConfig(editGuid, c);
             RestartService = isRunning;
-            Close();
+            RequestClose();
             // Nothing is awaited; this line only satisfies the async override.
             await Task.CompletedTask;
         }
