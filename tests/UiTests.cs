@@ -165,22 +165,36 @@ public class UiTests
     }
 
     [AvaloniaFact]
-    public async Task CabinetDemoShowsDashboardData()
+    public async Task CabinetDemoSignsInReopensAndShowsReferralsAndHelp()
     {
         var main = Start();
         Environment.SetEnvironmentVariable("HB_CAB_DEMO", "1");
         Environment.SetEnvironmentVariable("HB_CAB_LOGIN", "demo@example.com:secret");
-        try
+        async Task<CabinetWindow> Open(string text)
         {
             var cab = new CabinetWindow(main);
             main.Navigate(cab);
-            for (int i = 0; i < 50 && !Texts(cab).Any(t => t.Contains("Франция")); i++) await Task.Delay(50);
-            Assert.Contains(Texts(cab), t => t.Contains("Франция"));
+            for (int i = 0; i < 50 && !Texts(cab).Any(t => t.Contains(text)); i++) await Task.Delay(50);
+            Assert.Contains(Texts(cab), t => t.Contains(text));
+            return cab;
+        }
+        try
+        {
+            await Open("Франция");
+            // The stored session opens the dashboard again without signing in.
+            Environment.SetEnvironmentVariable("HB_CAB_LOGIN", null);
+            main.GoBack();
+            await Open("Франция");
+            main.GoBack();
+            Environment.SetEnvironmentVariable("HB_CAB_ROUTE", "referrals");
+            Assert.Contains(Texts(await Open("20%")), t => t.Contains("https://vpn-cabinet.example/r/DEMO123"));
+            main.GoBack();
+            Environment.SetEnvironmentVariable("HB_CAB_ROUTE", "help");
+            await Open("support@vpn-cabinet.example");
         }
         finally
         {
-            Environment.SetEnvironmentVariable("HB_CAB_DEMO", null);
-            Environment.SetEnvironmentVariable("HB_CAB_LOGIN", null);
+            foreach (var name in new[] { "HB_CAB_DEMO", "HB_CAB_LOGIN", "HB_CAB_ROUTE" }) Environment.SetEnvironmentVariable(name, null);
         }
     }
 }

@@ -37,8 +37,9 @@ namespace TelriRel.Views.Cabinet
 
         private Control LoginScreen()
         {
-            // Screen is built without a back action here, unlike the screens below that pass Pop.
-            var s = CabKit.Screen(L("hb_cab_login_title"), L("hb_cab_login_sub"));
+            // The back action leaves the cabinet, as the loading screen and the dashboard do; the
+            // screens below pass Pop.
+            var s = CabKit.Screen(L("hb_cab_login_title"), L("hb_cab_login_sub"), GoBack);
             var email = CabKit.Input(L("hb_cab_email"), false);
             var pass = CabKit.Input(L("hb_cab_password"), true);
             s.Body.Children.Add(email); s.Body.Children.Add(pass);

@@ -212,37 +212,9 @@ internal partial class CabinetWindow : HbPage
         var s = CabKit.Screen(L("hb_cab_ref_title"), onBack: Pop);
         s.SetBusy(true);
         var tag = new object(); liveTag = tag;
-        var tok = token;
-        Fire(async () =>
-        {
-            var r = await HbApiClient.Request("GET", "referrals", null, tok, CancellationToken.None);
-            await Host.Dispatcher.InvokeAsync(async () =>
-            {
-                if (!ReferenceEquals(liveTag, tag)) return;
-                s.SetBusy(false);
-                try
-                {
-                    if (!r.Success && r.Status == 401) { OnSessionLost(true); return; }
-                    if (!r.Success) { await CabKit.ErrorDialog(Host, r.ErrorMessage ?? L("hb_cab_request_failed")); return; }
-                    var items = HbApiClient.JArr(r.Data).OfType<JsonObject>().ToList();
-                    if (items.Count == 0) s.Body.Children.Add(CabKit.Line(L("hb_cab_ref_empty")));
-                    foreach (var p in items)
-                    {
-                        var name = HbApiClient.JStr(p, "name", "login", "username", "email");
-                        // Without any of the name keys the card falls back to a generic referral
-                        // label.
-                        var c = CabKit.Card(!string.IsNullOrEmpty(name) ? name : L("hb_cab_ref_item"));
-                        var cash = HbApiClient.JStr(p, "cash", "balance", "amount");
-                        // The bonus line appears only when one of cash, balance or amount is
-                        // non-empty.
-                        if (cash != "") c.Inner.Children.Add(CabKit.Line(L("hb_cab_bonus", cash), 15));
-                        s.Body.Children.Add(c.Root);
-                    }
-                    s.Body.Children.Add(CabKit.CabButton(L("hb_cab_back"), true, false, Pop));
-                }
-                catch { }
-            }, DispatcherPriority.Background);
-        });
+        // ShowRef loads the referral summary into this screen.
+        S = s;
+        ShowRef(token);
         return s.Root;
     }
 
@@ -260,7 +232,7 @@ internal partial class CabinetWindow : HbPage
         Fire(async () =>
         {
             var r = await HbApiClient.Request("GET", "help", null, tok, CancellationToken.None);
-            await Host.Dispatcher.InvokeAsync(async () =>
+            await Dispatcher.UIThread.InvokeAsync(async () =>
             {
                 if (!ReferenceEquals(liveTag, tag)) return;
                 s.SetBusy(false);
@@ -300,6 +272,9 @@ internal partial class CabinetWindow : HbPage
                 catch { }
             }, DispatcherPriority.Background);
         });
+        // ShowSupport adds the support contacts that the same endpoint answers with.
+        S = s;
+        ShowSupport(tok);
         return s.Root;
     }
 
@@ -323,7 +298,7 @@ internal partial class CabinetWindow : HbPage
             Fire(async () =>
             {
                 var b = await HbApiClient.Request("GET", "dashboard", null, hTok, CancellationToken.None);
-                await Host.Dispatcher.InvokeAsync(async () =>
+                await Dispatcher.UIThread.InvokeAsync(async () =>
                 {
                     if (!ReferenceEquals(liveTag, hTag)) return;
                     s0.SetBusy(false);
@@ -471,7 +446,7 @@ internal partial class CabinetWindow : HbPage
                     // The bitmap is decoded in the background task, before switching to the UI
                     // thread; decode errors fall into the catch and leave the slot empty.
                     var bmp = new Avalonia.Media.Imaging.Bitmap(new System.IO.MemoryStream(data));
-                    await Host.Dispatcher.InvokeAsync(() =>
+                    await Dispatcher.UIThread.InvokeAsync(() =>
                     {
                         if (!ReferenceEquals(liveTag, tag)) return;
                         var btn = new Button { Background = Avalonia.Media.Brushes.Transparent, BorderThickness = new Thickness(0), Padding = new Thickness(0), Cursor = new Cursor(StandardCursorType.Hand) };
