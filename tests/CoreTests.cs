@@ -44,6 +44,28 @@ public class CoreTests
     }
 
     [Fact]
+    public void FragmentMuxAndResolveSettingsReachTheConfig()
+    {
+        var store = Fresh("trojan://a@a.example.com:443?security=tls#A", "trojan://b@b.example.com:443?security=tls#B");
+        HbSettings.SetBool(HbSettings.Fragment, true);
+        HbSettings.SetString(HbSettings.FragLength, "100-200");
+        HbSettings.SetBool(HbSettings.Mux, true);
+        HbSettings.SetString(HbSettings.MuxXudp, "16");
+        HbSettings.SetString(HbSettings.ResolveMethod, "2");
+        var chain = Built(store, new Profile { ConfigType = "PROXYCHAIN", Remarks = "AB", ProxyChainProfiles = "A,B" });
+        var outbounds = chain["outbounds"]!.AsArray();
+        var fragment = outbounds.Single(o => o!["tag"]!.GetValue<string>() == "fragment")!["settings"]!["fragment"]!;
+        Assert.Equal(("tlshello", "100-200"), (fragment["packets"]!.GetValue<string>(), fragment["length"]!.GetValue<string>()));
+        // Only the first hop, which reaches the network itself, dials through the fragment outbound.
+        string Dialer(string tag) => outbounds.Single(o => o!["tag"]!.GetValue<string>() == tag)!["streamSettings"]!["sockopt"]!["dialerProxy"]!.GetValue<string>();
+        Assert.Equal(("fragment", "proxy-1"), (Dialer("proxy-1"), Dialer("proxy")));
+
+        var vless = Built(store, LinkParser.ParseLine("vless://0b6c1a1e-1111-2222-3333-444455556666@nl.example.com:443?type=ws#NL")!)["outbounds"]![0]!;
+        Assert.Equal(16, vless["mux"]!["xudpConcurrency"]!.GetValue<int>());
+        Assert.Equal("UseIPv4", vless["streamSettings"]!["sockopt"]!["domainStrategy"]!.GetValue<string>());
+    }
+
+    [Fact]
     public async Task RunnerStartsCoreThatRelaysAndReportsBadConfigs()
     {
         var store = Fresh();

@@ -47,6 +47,7 @@ internal static class XrayConfigBuilder
         var outbounds = new JsonArray();
         var balancers = new JsonArray();
         foreach (var r in ctx.Resolved) AddResolved(outbounds, balancers, r);
+        if (HbSettings.GetBool(HbSettings.Fragment, false)) outbounds.Add(FragmentOutbound());
         outbounds.Add(new JsonObject { ["tag"] = HbRouting.TagDirect, ["protocol"] = "freedom" });
         outbounds.Add(new JsonObject { ["tag"] = HbRouting.TagBlocked, ["protocol"] = "blackhole" });
         outbounds.Add(new JsonObject { ["tag"] = HbRouting.TagDns, ["protocol"] = "dns" });
@@ -107,8 +108,40 @@ internal static class XrayConfigBuilder
             outbounds.Add(Outbound(members[i], i == 0 ? r.Tag : $"{r.Tag}-{i}", i + 1 < members.Count ? $"{r.Tag}-{i + 1}" : null));
     }
 
+    /// <summary>A freedom outbound that splits the first packets as the fragment settings say.</summary>
+    private static JsonObject FragmentOutbound()
+    {
+        var f = new JsonObject
+        {
+            ["packets"] = HbSettings.GetString(HbSettings.FragPackets, "tlshello"),
+            ["length"] = HbSettings.GetString(HbSettings.FragLength, "50-100"),
+            ["interval"] = HbSettings.GetString(HbSettings.FragInterval, "10-20"),
+        };
+        var maxSplit = HbSettings.GetString(HbSettings.FragMaxSplit, "10");
+        if (maxSplit.Length > 0) f["maxSplit"] = maxSplit;
+        return new JsonObject { ["tag"] = TagFragment, ["protocol"] = "freedom", ["settings"] = new JsonObject { ["fragment"] = f } };
+    }
+
+    private const string TagFragment = "fragment";
+
+    /// <summary>
+    /// The socket options of an outbound: the resolve method as its domain strategy and the
+    /// outbound it dials through.
+    /// </summary>
+    private static JsonObject Sockopt(string? dialer)
+    {
+        string[] strategies = ["AsIs", "UseIP", "UseIPv4", "UseIPv6"];
+        var o = new JsonObject();
+        if (int.TryParse(HbSettings.GetString(HbSettings.ResolveMethod, "1"), out var m) && m >= 0 && m < strategies.Length)
+            o["domainStrategy"] = strategies[m];
+        if (dialer != null) o["dialerProxy"] = dialer;
+        return o;
+    }
+
     private static JsonObject Outbound(Profile p, string tag, string? dialer)
     {
+        // The hop that reaches the network itself dials through the fragment outbound.
+        if (dialer == null && HbSettings.GetBool(HbSettings.Fragment, false)) dialer = TagFragment;
         int.TryParse(p.ServerPort, out var port);
         var server = p.Server ?? "";
         JsonObject settings;
@@ -157,9 +190,14 @@ internal static class XrayConfigBuilder
         }
         var ob = new JsonObject { ["tag"] = tag, ["protocol"] = protocol, ["settings"] = settings };
         if (protocol != "wireguard") ob["streamSettings"] = Stream(p, dialer);
-        else if (dialer != null) ob["streamSettings"] = new JsonObject { ["sockopt"] = new JsonObject { ["dialerProxy"] = dialer } };
+        else ob["streamSettings"] = new JsonObject { ["sockopt"] = Sockopt(dialer) };
         if (HbSettings.GetBool("pref_mux_enabled", false) && protocol is "vmess" or "vless" && string.IsNullOrEmpty(p.Flow))
-            ob["mux"] = new JsonObject { ["enabled"] = true, ["concurrency"] = int.TryParse(HbSettings.GetString("pref_mux_concurrency", "8"), out var c) ? c : 8 };
+            ob["mux"] = new JsonObject
+            {
+                ["enabled"] = true, ["concurrency"] = int.TryParse(HbSettings.GetString("pref_mux_concurrency", "8"), out var c) ? c : 8,
+                ["xudpConcurrency"] = int.TryParse(HbSettings.GetString(HbSettings.MuxXudp, "8"), out var x) ? x : 8,
+                ["xudpProxyUDP443"] = HbSettings.GetString(HbSettings.MuxQuic, "reject"),
+            };
         return ob;
     }
 
@@ -206,7 +244,7 @@ internal static class XrayConfigBuilder
                 ["shortId"] = p.ShortId ?? "", ["spiderX"] = p.SpiderX ?? "",
             };
         }
-        if (dialer != null) st["sockopt"] = new JsonObject { ["dialerProxy"] = dialer };
+        st["sockopt"] = Sockopt(dialer);
         return st;
     }
 
