@@ -211,7 +211,7 @@ internal partial class CabinetWindow : HbPage
     {
         var s = CabKit.Screen(L("hb_cab_ref_title"), onBack: Pop);
         s.SetBusy(true);
-        var tag = new object(); liveTag = tag;
+        liveTag = new object();
         // ShowRef loads the referral summary into this screen.
         S = s;
         ShowRef(token);
@@ -221,60 +221,32 @@ internal partial class CabinetWindow : HbPage
     private Control HelpScreen(CancellationToken ct)
     {
         var s = CabKit.Screen(L("hb_cab_help_title"), onBack: Pop);
-        // The static how-to card is shown at once, before the FAQ request returns.
+        // The how-to and report cards are shown at once; ShowSupport adds the support contacts
+        // that the help endpoint answers with.
         var c = CabKit.Card(L("hb_cab_how"));
         c.Inner.Children.Add(CabKit.Line(L("hb_cab_how_steps"), 15));
         s.Body.Children.Add(c.Root);
 
-        s.SetBusy(true);
-        var tag = new object(); liveTag = tag;
-        var tok = token;
-        Fire(async () =>
-        {
-            var r = await HbApiClient.Request("GET", "help", null, tok, CancellationToken.None);
-            await Dispatcher.UIThread.InvokeAsync(async () =>
+        var issue = CabKit.Card(L("hb_cab_help_issue"));
+        var send = CabKit.CabButton(L("hb_cab_send"), false, false, async () =>
             {
-                if (!ReferenceEquals(liveTag, tag)) return;
-                s.SetBusy(false);
-                try
-                {
-                    // A failed FAQ request, including a 401, just leaves the FAQ cards out; the
-                    // issue card below is still shown.
-                    if (r.Success)
-                    {
-                        foreach (var item in HbApiClient.JArr(r.Data).OfType<JsonObject>())
-                        {
-                            var q = HbApiClient.JStr(item, "question", "title");
-                            var ans = HbApiClient.JStr(item, "answer", "text");
-                            // An entry without question or title gets an untitled card, and its
-                            // answer line is added only if non-empty.
-                            var fc = CabKit.Card(q != "" ? q : null);
-                            if (ans != "") fc.Inner.Children.Add(CabKit.Line(ans));
-                            s.Body.Children.Add(fc.Root);
-                        }
-                    }
-                    var issue = CabKit.Card(L("hb_cab_help_issue"));
-                    var send = CabKit.CabButton(L("hb_cab_send"), false, false, async () =>
-                        {
-                            // The send button is marked busy while the report request runs and
-                            // reset once it returns.
-                            CabKit.BusyBtn(issue.Inner.Children.OfType<Border>().First(), true);
-                            var sr = await HbApiClient.Request("POST", "support/reports",
-                                new Dictionary<string, object?> { ["message"] = HbApiClient.JStr(new JsonObject(), "x") }, token, CancellationToken.None);
-                            CabKit.BusyBtn(issue.Inner.Children.OfType<Border>().First(), false);
-                            // The outcome is always shown in the dialog: a hint text on success,
-                            // otherwise the server message or a generic failure text.
-                            await CabKit.ErrorDialog(Host, sr.Success ? L("hb_cab_help_hint") : (sr.ErrorMessage ?? L("hb_cab_request_failed")));
-                        });
-                    issue.Inner.Children.Add(send);
-                    s.Body.Children.Add(issue.Root);
-                }
-                catch { }
-            }, DispatcherPriority.Background);
-        });
-        // ShowSupport adds the support contacts that the same endpoint answers with.
+                // The send button is marked busy while the report request runs and reset once it
+                // returns.
+                CabKit.BusyBtn(issue.Inner.Children.OfType<Border>().First(), true);
+                var sr = await HbApiClient.Request("POST", "support/reports",
+                    new Dictionary<string, object?> { ["message"] = HbApiClient.JStr(new JsonObject(), "x") }, token, CancellationToken.None);
+                CabKit.BusyBtn(issue.Inner.Children.OfType<Border>().First(), false);
+                // The outcome is always shown in the dialog: a hint text on success, otherwise the
+                // server message or a generic failure text.
+                await CabKit.ErrorDialog(Host, sr.Success ? L("hb_cab_help_hint") : (sr.ErrorMessage ?? L("hb_cab_request_failed")));
+            });
+        issue.Inner.Children.Add(send);
+        s.Body.Children.Add(issue.Root);
+
+        s.SetBusy(true);
+        liveTag = new object();
         S = s;
-        ShowSupport(tok);
+        ShowSupport(token);
         return s.Root;
     }
 
