@@ -184,10 +184,10 @@ public partial class MainWindow : HbChromeWindow
     }
 
     /// <summary>
-    /// Opens the same UpdateWindow page as OpenUpdateCheck.
+    /// Opens the same SubWindow page as OpenSubs.
     /// </summary>
     private void OpenManageSub()
-    { try { Navigate(new UpdateWindow()); } catch { } }
+    { try { Navigate(new SubWindow(this)); } catch { } }
 
     private void OnMenu(object? _, RoutedEventArgs __)
     {

@@ -1,9 +1,11 @@
 /*
  * Config building for stored chains and groups, the core runner against the stand-in core of
- * stubs/, and WebDAV backup against lighttpd's WebDAV module.
+ * stubs/, a stop during a start, the subscription refresh through a local proxy, and WebDAV
+ * backup against lighttpd's WebDAV module.
  */
 using System.Net;
 using System.Net.Sockets;
+using System.Text;
 using System.Text.Json.Nodes;
 using TelriRel.Models;
 using TelriRel.Services;
@@ -109,6 +111,70 @@ public class CoreTests
     }
 
     [Fact]
+    public async Task StopDuringStartStaysStopped()
+    {
+        Fresh();
+        Environment.SetEnvironmentVariable("HB_DEMO_NET", "1");
+        try
+        {
+            using var vpn = new VpnService();
+            var start = vpn.StartAsync(new Profile { Remarks = "A" });
+            await vpn.StopAsync();
+            await start;
+            Assert.Equal(VpnState.Idle, vpn.State);
+        }
+        finally { Environment.SetEnvironmentVariable("HB_DEMO_NET", null); }
+    }
+
+    [Fact]
+    public async Task SubscriptionRefreshGivesProxyTheCredentialsAndKeepsEditsMadeMeanwhile()
+    {
+        var store = Fresh();
+        HbSettings.SetString(HbSettings.SocksUsername, "u");
+        HbSettings.SetString(HbSettings.SocksPassword, "p");
+        // A local proxy on the app's port that asks for credentials and records those given for
+        // an HTTPS tunnel.
+        var proxy = new TcpListener(IPAddress.Loopback, 10809);
+        proxy.Start();
+        var auth = new List<string>();
+        _ = Task.Run(async () =>
+        {
+            while (true)
+            {
+                using var c = await proxy.AcceptTcpClientAsync();
+                var reader = new StreamReader(c.GetStream());
+                var head = new List<string>();
+                for (var l = await reader.ReadLineAsync(); !string.IsNullOrEmpty(l); l = await reader.ReadLineAsync()) head.Add(l);
+                var given = head.FirstOrDefault(h => h.StartsWith("Proxy-Authorization:"));
+                lock (auth) if (given != null && head[0].StartsWith("CONNECT")) auth.Add(given);
+                await c.GetStream().WriteAsync(Encoding.ASCII.GetBytes(given == null
+                    ? "HTTP/1.1 407 Proxy Authentication Required\r\nProxy-Authenticate: Basic realm=\"x\"\r\nContent-Length: 0\r\nConnection: close\r\n\r\n"
+                    : "HTTP/1.1 502 Bad Gateway\r\nContent-Length: 0\r\nConnection: close\r\n\r\n"));
+            }
+        });
+        var port = LocalHttp.FreePort();
+        using var server = new HttpListener();
+        server.Prefixes.Add($"http://127.0.0.1:{port}/");
+        server.Start();
+        try
+        {
+            HbSubs.UpsertByUrl("https://127.0.0.1:1/sub", "Tls");
+            HbSubs.UpsertByUrl($"http://127.0.0.1:{port}/sub", "Local");
+            var update = HbSubs.UpdateAllAsync(store);
+            var ctx = await server.GetContextAsync().WaitAsync(TimeSpan.FromSeconds(30));
+            HbSubs.UpsertByUrl("http://127.0.0.1:1/added", "Added");
+            await ctx.Response.OutputStream.WriteAsync(Encoding.UTF8.GetBytes("trojan://a@a.example.com:443#A"));
+            ctx.Response.Close();
+            Assert.Equal(1, (await update).Success);
+            Assert.Contains("Proxy-Authorization: Basic " + Convert.ToBase64String(Encoding.UTF8.GetBytes("u:p")), auth);
+            var subs = HbSubs.Load();
+            Assert.Contains(subs, s => s.Remarks == "Added");
+            Assert.True(subs.Single(s => s.Remarks == "Local").LastUpdated > 0);
+        }
+        finally { proxy.Stop(); }
+    }
+
+    [Fact]
     public async Task BackupGoesToWebDavAndComesBack()
     {
         var store = Fresh("trojan://a@a.example.com:443?security=tls#A");
@@ -132,6 +198,20 @@ public class CoreTests
             store.Load();
             Assert.Equal("A", Assert.Single(store.Profiles).Remarks);
             Assert.False(await HbWebDav.DownloadAsync(cfg, "missing.zip", back));
+
+            // A body cut off midway leaves the earlier file as it was.
+            var cutPort = LocalHttp.FreePort();
+            using var cut = new HttpListener();
+            cut.Prefixes.Add($"http://127.0.0.1:{cutPort}/");
+            cut.Start();
+            var download = HbWebDav.DownloadAsync(new HbWebDavConfig { BaseUrl = $"http://127.0.0.1:{cutPort}" }, "backup.zip", back);
+            var ctx = await cut.GetContextAsync();
+            ctx.Response.ContentLength64 = 1000;
+            await ctx.Response.OutputStream.WriteAsync(new byte[10]);
+            await ctx.Response.OutputStream.FlushAsync();
+            ctx.Response.Abort();
+            Assert.False(await download);
+            Assert.True(HbBackup.RestoreFromZip(back));
         }
         finally { server.Kill(); }
     }

@@ -1,5 +1,6 @@
 /*
- * Rules the jobs rest on: link formats, the profile store's file, and the catalogue's plurals.
+ * Rules the jobs rest on: link formats, the profile store's file, stored lists that cannot be read,
+ * and the catalogue's plurals.
  */
 using System.Text;
 using TelriRel.Models;
@@ -22,6 +23,9 @@ public class RuleTests
         var ssWhole = LinkParser.ParseLine("ss://" + B64("aes-256-gcm:pa:ss@s.example.com:8388") + "#SS")!;
         Assert.Equal(("aes-256-gcm", "pa:ss", "s.example.com", "8388"), (ssPlain.Method, ssPlain.Password, ssPlain.Server, ssPlain.ServerPort));
         Assert.Equal((ssPlain.Method, ssPlain.Password, ssPlain.Server), (ssWhole.Method, ssWhole.Password, ssWhole.Server));
+        // Standard base64 may hold '/', here from the password "a??b".
+        var ssSlash = LinkParser.ParseLine("ss://" + B64("aes-256-gcm:a??b@s.example.com:8388") + "#SS")!;
+        Assert.Equal(("a??b", "8388"), (ssSlash.Password, ssSlash.ServerPort));
 
         var vless = LinkParser.ParseLine("vless://id@[2001:db8::1]:443?security=none&type=grpc&serviceName=g#%E2%9C%93")!;
         Assert.Equal(("2001:db8::1", null, "grpc", "g", "✓"), (vless.Server, vless.Security, vless.Network, vless.ServiceName, vless.Remarks));
@@ -49,6 +53,27 @@ public class RuleTests
         again.Load();
         var back = again.Profiles.Single(x => x.Guid == p.Guid);
         Assert.Equal(System.Text.Json.JsonSerializer.Serialize(p), System.Text.Json.JsonSerializer.Serialize(back));
+    }
+
+    [Fact]
+    public void UnreadableRuleAndSubscriptionFilesAreNotOverwritten()
+    {
+        TestApp.ResetSettings();
+        Directory.CreateDirectory(ProfileStore.Dir);
+        var routing = Path.Combine(ProfileStore.Dir, "routing.json");
+        var subs = Path.Combine(ProfileStore.Dir, "subs.json");
+        File.WriteAllText(routing, "[{\"remarks\":\"mine\",");
+        File.WriteAllText(subs, "[{\"Remarks\":\"mine\",");
+        HbRouting.SaveAt(-1, new HbRulesetItem());
+        HbRouting.ResetFromPreset(HbRouting.Presets[0].File);
+        HbSubs.UpsertByUrl("https://sub.example.com/s", "New");
+        Assert.Equal("[{\"remarks\":\"mine\",", File.ReadAllText(routing));
+        Assert.Equal("[{\"Remarks\":\"mine\",", File.ReadAllText(subs));
+
+        // Once the file reads again, edits are saved.
+        File.Delete(subs);
+        HbSubs.UpsertByUrl("https://sub.example.com/s", "New");
+        Assert.Equal("New", Assert.Single(HbSubs.Load()).Remarks);
     }
 
     [Fact]

@@ -1,7 +1,7 @@
 /*
  * The window jobs, run headless on the real App: the start, the server list with its tabs and
- * search, every page and window opening with its text, a server editor's save and the cabinet's
- * demo data.
+ * search, every page and window opening with its text, a masked password edit, the editors' saves
+ * and the cabinet's demo data.
  */
 using System.Text.RegularExpressions;
 using Avalonia.Controls;
@@ -128,6 +128,21 @@ public class UiTests
     }
 
     [AvaloniaFact]
+    public void SettingsPasswordEditsMasked()
+    {
+        var main = Start();
+        HbSettings.SetString(HbSettings.SocksPassword, "hidden");
+        var settings = new SettingsWindow();
+        main.Navigate(settings);
+        Dispatcher.UIThread.RunJobs();
+        settings.GetVisualDescendants().OfType<Button>().First(b => b.GetVisualDescendants().OfType<TextBlock>().Any(t => t.Text == T.S("title_pref_socks_password")))
+            .RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        Dispatcher.UIThread.RunJobs();
+        var box = main.OwnedWindows.SelectMany(w => w.GetVisualDescendants().OfType<TextBox>()).Single(b => b.Text == "hidden");
+        Assert.Equal('•', box.PasswordChar);
+    }
+
+    [AvaloniaFact]
     public void ServerEditorSavesChangedRemarks()
     {
         var main = Start();
@@ -165,6 +180,26 @@ public class UiTests
     }
 
     [AvaloniaFact]
+    public void GroupEditorSavesTheChosenOfTwoLikeNamedSubscriptions()
+    {
+        var main = Start();
+        HbSubs.UpsertByUrl("https://one.example.com/s", "Home");
+        var second = HbSubs.UpsertByUrl("https://two.example.com/s", "Home");
+        var guid = main.VM.Store.EncodeServerConfig("", new Profile { ConfigType = "POLICYGROUP", Remarks = "G", PolicyGroupType = "0" });
+        main.VM.ReloadAll();
+        main.DevOpenEditor(guid);
+        Dispatcher.UIThread.RunJobs();
+        main.GetVisualDescendants().OfType<ComboBox>().Single(c => c.ItemCount == 3).SelectedIndex = 2;
+        Dispatcher.UIThread.RunJobs();
+        main.GetVisualDescendants().OfType<Button>().First(b => ToolTip.GetTip(b) as string == T.S("acc_save"))
+            .RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        Dispatcher.UIThread.RunJobs();
+        var store = new ProfileStore();
+        store.Load();
+        Assert.Equal(second, store.Profiles.Single(p => p.Guid == guid).PolicyGroupSubscriptionId);
+    }
+
+    [AvaloniaFact]
     public async Task CabinetDemoSignsInReopensAndShowsReferralsAndHelp()
     {
         var main = Start();
@@ -191,6 +226,15 @@ public class UiTests
             main.GoBack();
             Environment.SetEnvironmentVariable("HB_CAB_ROUTE", "help");
             await Open("support@vpn-cabinet.example");
+            main.GoBack();
+            // The demo's sign-in start has no Telegram link, which the open button reports.
+            Environment.SetEnvironmentVariable("HB_CAB_ROUTE", "telegram");
+            var tg = await Open(T.S("hb_cab_tg_title"));
+            tg.GetVisualDescendants().OfType<Button>().First(b => b.Content as string == T.S("hb_cab_tg_open"))
+                .RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+            bool Reported() => main.OwnedWindows.Any(w => Texts(w).Contains(T.S("hb_cab_tg_start_failed")));
+            for (int i = 0; i < 50 && !Reported(); i++) await Task.Delay(50);
+            Assert.True(Reported());
         }
         finally
         {

@@ -26,9 +26,10 @@ internal static class HbLog
             // Ids are never reset, not even by Clear.
             lines.Enqueue((++nextId, line));
             while (lines.Count > Cap) lines.Dequeue();
+            // Under the same lock, so appends and the rotation never overlap and keep id order.
+            ToFile(line);
         }
         try { Changed?.Invoke(); } catch { }
-        ToFile(line);
     }
 
     // One rolled file, size-capped.

@@ -94,12 +94,19 @@ internal static class HbRouting
         return LoadRaw();
     }
 
+    /// <summary>
+    /// Set when routing.json exists but the last LoadRaw could not read or parse it; Save then
+    /// leaves the file as it is, so an edit or reset does not replace the stored rules.
+    /// </summary>
+    private static bool unreadable;
+
     public static List<HbRulesetItem> LoadRaw()
     {
-        // A missing file, a JSON null, or any read or parse error all yield an empty list, so
-        // callers cannot tell a broken file from an empty one.
+        // A missing file, a JSON null, or any read or parse error all yield an empty list; a read
+        // or parse error also marks the file unreadable for Save.
         try
         {
+            unreadable = false;
             if (!File.Exists(DbPath))
             {
                 return new List<HbRulesetItem>();
@@ -110,22 +117,24 @@ internal static class HbRouting
         }
         catch
         {
+            unreadable = true;
             return new List<HbRulesetItem>();
         }
     }
 
     public static void Save(List<HbRulesetItem> list)
     {
-        // The directory is created first for a fresh install; errors are swallowed, so callers get
-        // no signal that the write failed.
+        if (unreadable && File.Exists(DbPath)) { HbLog.Add("routing", "routing.json is unreadable, not overwritten"); return; }
+        // The directory is created first for a fresh install; a failed write is logged, and the
+        // change is lost.
         try
         {
             Directory.CreateDirectory(ProfileStore.Dir);
             File.WriteAllText(DbPath, JsonSerializer.Serialize(list, JsonOptions()));
         }
-        catch
+        catch (Exception ex)
         {
-            /* не удалось сохранить — изменения теряются */
+            HbLog.Add("routing", "save failed: " + ex.Message.Split('\n')[0]);
         }
     }
 

@@ -56,22 +56,30 @@ internal static class HbSubs
 
     // ── Persistence ───────────────────────────────────────────────────────
 
+    /// <summary>
+    /// Set when subs.json exists but the last Load could not read or parse it; Save then leaves
+    /// the file as it is rather than overwriting the stored list with an empty one.
+    /// </summary>
+    private static bool unreadable;
+
     public static List<HbSubItem> Load()
     {
         // A missing file, a read error or malformed JSON all yield an empty list instead of an
         // exception.
         try
         {
+            unreadable = false;
             if (!File.Exists(DbPath)) return new List<HbSubItem>();
             var json = File.ReadAllText(DbPath);
             // A JSON null literal deserializes to null, hence the fallback.
             return JsonSerializer.Deserialize<List<HbSubItem>>(json) ?? new List<HbSubItem>();
         }
-        catch { return new List<HbSubItem>(); }
+        catch { unreadable = true; return new List<HbSubItem>(); }
     }
 
     public static void Save(List<HbSubItem> list)
     {
+        if (unreadable && File.Exists(DbPath)) { HbLog.Add("sub", "subs.json is unreadable, not overwritten"); return; }
         try
         {
             // Creates the directory on first save; any error is swallowed, so a failed write
@@ -194,7 +202,8 @@ internal static class HbSubs
 
     /// <summary>
     /// Subscriptions are awaited one after another. UpdateOneAsync sets LastUpdated on these
-    /// in-memory items, and the list is written only if at least one succeeded.
+    /// in-memory items, and only those stamps are written, onto the list as it is on disk by then,
+    /// if at least one succeeded.
     /// </summary>
     public static async Task<UpdateResult> UpdateAllAsync(ProfileStore store)
     {
@@ -205,7 +214,7 @@ internal static class HbSubs
             var r = await UpdateOneAsync(sub, store);
             cfgs += r.Configs; success += r.Success; failed += r.Failed; skipped += r.Skipped;
         }
-        if (success > 0) Save(subs);
+        if (success > 0) SaveStamps(subs);
         return new UpdateResult(cfgs, success, failed, skipped);
     }
 
@@ -223,8 +232,20 @@ internal static class HbSubs
             var r = await UpdateOneAsync(sub, store);
             cfgs += r.Configs; success += r.Success; failed += r.Failed; skipped += r.Skipped;
         }
-        if (success > 0) Save(subs);
+        if (success > 0) SaveStamps(subs);
         return new UpdateResult(cfgs, success, failed, skipped);
+    }
+
+    /// <summary>
+    /// Copies LastUpdated from the refreshed items onto a fresh Load, so subscriptions added,
+    /// edited or removed while the refresh awaited the network stay as the user left them.
+    /// </summary>
+    private static void SaveStamps(List<HbSubItem> refreshed)
+    {
+        var list = Load();
+        foreach (var sub in list)
+            if (refreshed.FirstOrDefault(x => x.Guid == sub.Guid) is { } r) sub.LastUpdated = r.LastUpdated;
+        Save(list);
     }
 
     private static async Task<UpdateResult> UpdateOneAsync(HbSubItem sub, ProfileStore store)
@@ -313,12 +334,11 @@ internal static class HbSubs
             // or by the catch, without affecting the others.
             try { req.Headers.TryAddWithoutValidation(header.Key, header.Value); } catch { }
         }
-        // Sent only on the proxy attempt and only when both values are non-blank: user "a" and
-        // password "b" give "Basic YTpi".
+        // Given to the proxy only on the proxy attempt and only when both values are non-blank;
+        // the handler answers the proxy's challenge with them, also for an HTTPS tunnel.
         if (httpPort > 0 && !string.IsNullOrWhiteSpace(user) && !string.IsNullOrWhiteSpace(pass))
         {
-            var token = Convert.ToBase64String(Encoding.UTF8.GetBytes($"{user}:{pass}"));
-            req.Headers.TryAddWithoutValidation("Proxy-Authorization", $"Basic {token}");
+            handler.Proxy!.Credentials = new NetworkCredential(user, pass);
         }
         using var resp = await http.SendAsync(req);
         // A non-success status returns "" rather than throwing, so the caller treats it like a

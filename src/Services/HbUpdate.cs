@@ -209,8 +209,9 @@ internal static class HbUpdate
         ":wait\r\n" +
         "tasklist /FI \"IMAGENAME eq " + exe + "\" 2>nul | find /I \"" + exe + "\" >nul\r\n" +
         "if not errorlevel 1 (timeout /t 1 /nobreak >nul & goto wait)\r\n" +
-        // Expand the archive over the app directory.
-        "powershell -NoProfile -ExecutionPolicy Bypass -Command \"Expand-Archive -LiteralPath '%ZIP%' -DestinationPath '%APPDIR%' -Force\"\r\n" +
+        // Expand the archive over the app directory; the paths reach PowerShell through the
+        // variables set above, so a quote in them stays part of the path.
+        "powershell -NoProfile -ExecutionPolicy Bypass -Command \"Expand-Archive -LiteralPath $env:ZIP -DestinationPath $env:APPDIR -Force\"\r\n" +
         "start \"\" \"%APPDIR%\\%EXE%\"\r\n" +
         "del \"%ZIP%\" >nul 2>&1\r\n" +
         "del \"%~f0\" >nul 2>&1\r\n";

@@ -40,7 +40,7 @@ internal static class HbWebDav
             File.WriteAllText(CfgPath,
                 JsonSerializer.Serialize(c, new JsonSerializerOptions { WriteIndented = true }));
         }
-        catch { }
+        catch (Exception ex) { HbLog.Add("webdav", "save failed: " + ex.Message.Split('\n')[0]); }
     }
     /// <summary>Upload a local file; creates missing remote dirs (MKCOL, per RFC 4918).</summary>
     public static async Task<bool> UploadAsync(HbWebDavConfig cfg, string localFile, string remoteFileName)
@@ -65,10 +65,14 @@ internal static class HbWebDav
             return false;
         }
     }
-    /// <summary>Download a remote settings file to a local path.</summary>
+    /// <summary>
+    /// Download a remote settings file to a local path; the body goes to a sibling .part file
+    /// first, so destFile is replaced only by a complete download.
+    /// </summary>
     public static async Task<bool> DownloadAsync(HbWebDavConfig cfg, string remoteFileName, string destFile)
     {
         var remote = BuildRemoteUrl(cfg, remoteFileName);
+        var part = destFile + ".part";
         try
         {
             using var http = Client(cfg);
@@ -79,15 +83,16 @@ internal static class HbWebDav
                 return false;
             }
             Directory.CreateDirectory(Path.GetDirectoryName(destFile)!);
-            await using var input = await resp.Content.ReadAsStreamAsync();
-            await using var fos = File.Create(destFile);
-            await input.CopyToAsync(fos);
+            await using (var input = await resp.Content.ReadAsStreamAsync())
+            await using (var fos = File.Create(part)) await input.CopyToAsync(fos);
+            File.Move(part, destFile, true);
             HbLog.Add("webdav", "download ok: " + remote);
             return true;
         }
         catch (Exception ex)
         {
             HbLog.Add("webdav", "download exception: " + ex.Message.Split('\n')[0]);
+            try { File.Delete(part); } catch { }
             return false;
         }
     }

@@ -183,7 +183,7 @@ internal static class LinkParser
         var a = main.IndexOf('@');
         // Form one is userinfo@host:port, where userinfo is either plain method:password (it
         // contains ':') or base64 of it. Form two is base64 of method:password@host:port for the
-        // whole body before any '/'.
+        // whole body less a trailing '/'; '/' inside it is a base64 character.
         if (a >= 0)
         {
             var b64 = main[..a];
@@ -202,7 +202,7 @@ internal static class LinkParser
         }
         else
         {
-            var dec = TryB64(StripPath(main)) ?? "";
+            var dec = TryB64(main.TrimEnd('/')) ?? "";
             var c = dec.IndexOf('@');
             if (c < 0) return null;
             var userinfo = dec[..c];
@@ -268,7 +268,7 @@ internal static class LinkParser
     private static Profile? ParseVmess(string str)
     {
         var body = str["vmess://".Length..];
-        if (body.Contains('@'))  // обычный userinfo@host:port + ?query
+        if (body.Split('#')[0].Contains('@'))  // обычный userinfo@host:port + ?query
         {
             // Links with '@' are parsed like VLESS, but Method defaults to "auto" instead of
             // "none".

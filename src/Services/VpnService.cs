@@ -44,19 +44,33 @@ namespace TelriRel.Services
         /// </summary>
         readonly XrayRunner runner = new XrayRunner();
 
+        /// <summary>
+        /// Counts starts and stops; a StartAsync that finds it changed after an await has been
+        /// stopped (or replaced) meanwhile and returns without touching xray, routes or State.
+        /// </summary>
+        int session;
+
         public VpnService()
         {
             runner.Exited += () =>
             {
                 // StopAsync moves to Stopping before stopping the runner, so an exit it causes is
-                // ignored here; only an unexpected exit becomes an Error.
-                if (State == VpnState.Connected || State == VpnState.Starting)
+                // ignored here; only an unexpected exit of a connected core becomes an Error. An
+                // exit during Starting is left to StartAsync, which checks runner.IsRunning.
+                if (State == VpnState.Connected)
                 {
                     // A bind failure gets the port-specific text; any other exit shows the last
                     // 500 characters of xray's log.
                     ErrorMessage = runner.BindFailed
                         ? BindErrorText()
                         : "xray " + (T.Lang == "ru" ? "завершил работу" : "has exited") + "\n" + runner.LogTail(500);
+                    // Routes into the dead adapter are reverted, as the other teardown paths do.
+                    TunEffective = false;
+                    if (tunRoutesAdded)
+                    {
+                        tunRoutesAdded = false;
+                        try { TunSetup.Revert(); } catch { }
+                    }
                     try { SystemProxy.Disable(); } catch { }
                     Set(VpnState.Error);
                 }
@@ -73,6 +87,7 @@ namespace TelriRel.Services
             // process is launched per session.
             if (State is VpnState.Starting or VpnState.Connected) return;
 
+            int mine = ++session;
             ErrorMessage = null;
             TunEffective = false;
             Set(VpnState.Starting);
@@ -101,6 +116,7 @@ namespace TelriRel.Services
                     // Simulates a connect without starting any process or touching the system
                     // proxy.
                     await Task.Delay(800);
+                    if (mine != session) return;
                     Set(VpnState.Connected);
                     return;
                 }
@@ -144,6 +160,7 @@ namespace TelriRel.Services
                         ps.Load();
                         return XrayConfigBuilder.BuildForGuid(ps, p.Guid);
                     });
+                    if (mine != session) return;
                     if (!ok) { Fail(why); return; }
                     json = jsonText;
                 }
@@ -164,6 +181,7 @@ namespace TelriRel.Services
 
                 // Give xray a moment; if socks inbound never comes up the start failed.
                 bool up = await WaitForPortAsync("127.0.0.1", 10809, 6000);
+                if (mine != session) return;
                 // Success needs both the local port to answer and the process to still be alive; a
                 // port that answers while xray has already exited still counts as a failure.
                 if (!up || !runner.IsRunning)
@@ -198,7 +216,7 @@ namespace TelriRel.Services
                                 ps.Load();
                                 return XrayConfigBuilder.BuildForGuid(ps, p.Guid);
                             });
-                            if (ok2)
+                            if (ok2 && mine == session)
                             {
                                 File.WriteAllText(configPath, json2);
                                 runner.Start(configPath);
@@ -206,6 +224,7 @@ namespace TelriRel.Services
                             }
                         }
                         catch { }
+                        if (mine != session) return;
 
                         // If the rebuild fails or throws, the retry is never started and up keeps
                         // its first result; the code then falls through to the generic failure
@@ -235,6 +254,12 @@ namespace TelriRel.Services
                     // Route setup runs only after xray is confirmed up; a false result leaves the
                     // connection in proxy mode rather than failing it.
                     tunRoutesAdded = await TunSetup.ApplyAsync(p.Server);
+                    if (mine != session)
+                    {
+                        // Stopped while the routes were applied: StopAsync saw none to revert.
+                        if (tunRoutesAdded) { tunRoutesAdded = false; try { TunSetup.Revert(); } catch { } }
+                        return;
+                    }
                     TunEffective = tunRoutesAdded;
                     if (!tunRoutesAdded)
                     {
@@ -268,6 +293,7 @@ namespace TelriRel.Services
                 return Task.CompletedTask;
                 
             Set(VpnState.Stopping);
+            session++;
 
             TunEffective = false;
             // The old value is captured before the field is cleared, because the orphan cleanup

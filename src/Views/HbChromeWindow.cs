@@ -241,9 +241,10 @@ public class HbChromeWindow : Window
         b.Click += (_, _) => { try { onClick(); } catch { } };
         b.PointerEntered += (_, _) => b.Background = isClose ? CloseHover : BarHover;
         b.PointerExited += (_, _) => b.Background = Brushes.Transparent;
-        b.PointerPressed += (_, _) => b.Background = isClose ? ClosePressed : BarPressed;
+        // Button marks press and release handled, so these two also take handled events.
+        b.AddHandler(PointerPressedEvent, (_, _) => b.Background = isClose ? ClosePressed : BarPressed, handledEventsToo: true);
         // Release returns to the hover brush because the pointer is still over the button.
-        b.PointerReleased += (_, _) => b.Background = isClose ? CloseHover : BarHover;
+        b.AddHandler(PointerReleasedEvent, (_, _) => b.Background = isClose ? CloseHover : BarHover, handledEventsToo: true);
         return b;
     }
 }

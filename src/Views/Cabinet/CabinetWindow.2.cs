@@ -36,6 +36,8 @@ internal partial class CabinetWindow : HbPage
         {
             using var ms = new System.IO.MemoryStream(bytes);
             bmp = new Bitmap(ms);
+            // Render builds a new screen for every route change, so a detached viewer is done.
+            s.Root.DetachedFromVisualTree += (_, _) => bmp?.Dispose();
         }
         catch { }
 
@@ -87,7 +89,8 @@ internal partial class CabinetWindow : HbPage
             // Saving writes the original bytes as received, without re-encoding the bitmap.
             var save = CabKit.CabButton(L("hb_cab_download"), false, false, () =>
             {
-                Fire(async () =>
+                // The picker must be opened on the UI thread.
+                Dispatcher.UIThread.Post(async () =>
                 {
                     try
                     {
@@ -103,8 +106,6 @@ internal partial class CabinetWindow : HbPage
                         if (f == null) return;
                         await using var st = await f.OpenWriteAsync();
                         await st.WriteAsync(bytes);
-                        // Fire runs this on the thread pool, so the toast is posted back to the UI
-                        // thread.
                         Dispatcher.UIThread.Post(() => CabKit.Toast(Host, L("hb_cab_saved"), false));
                     }
                     catch
@@ -148,8 +149,9 @@ internal partial class CabinetWindow : HbPage
             // caught below so none escapes.
             Dispatcher.UIThread.Post(async () =>
             {
-                // A later screen load has replaced the tag, so this response is stale and ignored.
-                if (liveTag != tag) return;
+                // A later screen load has replaced the tag, or Render has left this screen, so this
+                // response is stale and ignored.
+                if (liveTag != tag || ct.IsCancellationRequested) return;
                 s.SetBusy(false);
                 try
                 {
@@ -163,7 +165,7 @@ internal partial class CabinetWindow : HbPage
                     // The detail builder replaces this loading screen in the host.
                     BuildServiceDetail(s, JObj(res.Data), usi, ct);
                 }
-                catch { }
+                catch { await CabKit.ErrorDialog(Host, L("hb_cab_request_failed")); }
             });
         });
         return s.Root;

@@ -248,7 +248,8 @@ namespace TelriRel.Views.Cabinet
             bool busy = false, waiting = false;
             // openBtn is declared before it is assigned so that its own handler can refer to it.
             Control? openBtn = null;
-            openBtn = CabKit.CabButton(L("hb_cab_tg_open"), false, false, () => Fire(async () =>
+            // Runs on the UI thread: it enables and disables openBtn and opens the link.
+            openBtn = CabKit.CabButton(L("hb_cab_tg_open"), false, false, () => Dispatcher.UIThread.Post(async () =>
             {
                 if (busy) return;
                 // Instead of SetBusy, only this button is disabled, which leaves the legacy and
@@ -271,6 +272,7 @@ namespace TelriRel.Views.Cabinet
                         waitBox.Children.Add(CabKit.Line(L("hb_cab_tg_waiting"), 15));
                         waitBox.Children.Add(CabKit.CabButton(L("hb_cab_tg_retry"), true, false,
                             () => { try { CabKit.OpenHttps(url); } catch { } }));
+                        try { CabKit.OpenHttps(url); } catch { }
                         // The loop gets the ct passed to this screen, so cancelling that token
                         // stops the polling. Once waiting is true, the finally block no longer
                         // re-enables openBtn, and it stays disabled.

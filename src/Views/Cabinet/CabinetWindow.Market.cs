@@ -421,6 +421,8 @@ internal partial class CabinetWindow : HbPage
                         {
                             try
                             {
+                                // A reply for a screen that Render has left is dropped.
+                                if (ct.IsCancellationRequested) return;
                                 if (!r2.Success && r2.Status == 401) { OnSessionLost(true); return; }
                                 if (!r2.Success) { await CabKit.ErrorDialog(Host, r2.ErrorMessage ?? L("hb_cab_request_failed")); return; }
                                 string payUrl = JStr(JObj(r2.Data), "url");

@@ -59,9 +59,9 @@ namespace TelriRel.Views.Servers
             subIds.Add("");
             foreach (var s in HbSubs.Load())
             {
-                // A subscription without remarks is shown by its guid, so no entry in the list is
-                // blank.
-                subDisplay.Add(s.Remarks.Length > 0 ? s.Remarks : s.Guid);
+                // A subscription without remarks, or with remarks an earlier entry already shows, is
+                // shown by its guid, so no entry is blank and each label maps back to one id.
+                subDisplay.Add(s.Remarks.Length > 0 && !subDisplay.Contains(s.Remarks) ? s.Remarks : s.Guid);
                 subIds.Add(s.Guid);
             }
             fallbackSuggestions.Add("direct");

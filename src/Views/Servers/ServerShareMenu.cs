@@ -164,6 +164,7 @@ static class ServerShareMenu
             } },
         };
         ok.Click += (_, _) => w.Close();
+        w.Closed += (_, _) => bmp.Dispose();
         // The dialog is modal to owner but is not awaited, so ShowQr returns while it is still
         // open.
         w.ShowDialog(owner);

@@ -88,7 +88,7 @@ internal class AssetUrlWindow : HbChromeWindow
         if (e != null)
         {
             // remark rename = delete old file first (refresh-by-url downloads fresh)
-            try { var old = Path.Combine(HbAssets.Dir, e.Remarks); if (File.Exists(old)) File.Delete(old); }
+            try { var old = Path.Combine(HbAssets.Dir, e.Remarks); if (e.Remarks != remarks && File.Exists(old)) File.Delete(old); }
             catch (Exception ex) { HbLog.Add("assets", "delete old file failed: " + ex.Message.Split('\n')[0]); }
             // Changes the entry inside list itself, so the Save below persists it.
             e.Remarks = remarks; e.Url = url;

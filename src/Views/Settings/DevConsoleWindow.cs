@@ -99,12 +99,12 @@ internal class DevConsoleWindow : HbPage
         // ---- actions ----
         root.Children.Add(Header(L("Действия", "Actions")));
         var actions = new WrapPanel { Orientation = Orientation.Horizontal };
-        // Btn takes a plain Action, so the task from run is discarded. The click returns at once,
-        // and the catch sees only exceptions thrown before run hands back its task.
+        // Btn takes a plain Action, so the click returns at once; the task from run is awaited,
+        // and the catch logs an exception thrown at any point of it.
         void aBtn(string label, System.Func<System.Threading.Tasks.Task> run)
-            => actions.Children.Add(Btn(label, () =>
+            => actions.Children.Add(Btn(label, async () =>
             {
-                try { run(); }
+                try { await run(); }
                 catch (System.Exception ex) { TelriRel.Services.HbLog.Add("dev", ex.Message.Split('\n')[0]); }
             }));
 

@@ -274,9 +274,9 @@ internal static class SetKit
         // A password shows a fixed mask only when it is non-empty. An empty value gives null, and
         // RowBase then shows no description line.
         var display = password ? (value.Length > 0 ? "******" : null) : (value.Length > 0 ? value : null);
-        // The dialog opens with the raw value, not the masked display. onCommit receives the text
-        // as the user left it.
-        return RowBase(title, display, enabled, () => InputDlg(owner, title, value, onCommit));
+        // The dialog opens with the raw value, masked in the box for a password. onCommit
+        // receives the text as the user left it.
+        return RowBase(title, display, enabled, () => InputDlg(owner, title, value, onCommit, password));
     }
 
     // ── ListRow ───────────────────────────────────────────────────────────────
@@ -378,9 +378,9 @@ internal static class SetKit
 
     // ── InputDlg ──────────────────────────────────────────────────────────────
 
-    public static void InputDlg(Control owner, string title, string initial, Action<string> onCommit)
+    public static void InputDlg(Control owner, string title, string initial, Action<string> onCommit, bool password = false)
     {
-        var box = new TextBox { Text = initial, Watermark = title,
+        var box = new TextBox { Text = initial, Watermark = title, PasswordChar = password ? '•' : '\0',
             Background = Brushes.Transparent, Foreground = OnSurface,
             CaretBrush = Secondary, BorderBrush = InputBorder,
             SelectionBrush = new SolidColorBrush(Color.FromArgb(0x66, 0xFF, 0x50, 0x40)) };
