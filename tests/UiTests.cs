@@ -39,6 +39,17 @@ public class UiTests
         return root.GetVisualDescendants().OfType<TextBlock>().Select(t => t.Text ?? "").Where(t => t.Length > 0).ToList();
     }
 
+    /// <summary>Presses the open editor's Save and reads the profile back from the file.</summary>
+    static Profile PressSave(MainWindow main, string guid)
+    {
+        main.GetVisualDescendants().OfType<Button>().First(b => ToolTip.GetTip(b) as string == T.S("acc_save"))
+            .RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        Dispatcher.UIThread.RunJobs();
+        var store = new ProfileStore();
+        store.Load();
+        return store.Profiles.Single(p => p.Guid == guid);
+    }
+
     [AvaloniaFact]
     public void StartShowsServerScreen()
     {
@@ -153,12 +164,7 @@ public class UiTests
         var editor = main.GetVisualDescendants().OfType<TextBox>().First(b => b.Text == "Frankfurt");
         editor.Text = "Berlin";
         Dispatcher.UIThread.RunJobs();
-        main.GetVisualDescendants().OfType<Button>().First(b => ToolTip.GetTip(b) as string == T.S("acc_save"))
-            .RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
-        Dispatcher.UIThread.RunJobs();
-        var store = new ProfileStore();
-        store.Load();
-        var saved = store.Profiles.Single(p => p.Guid == guid);
+        var saved = PressSave(main, guid);
         Assert.Equal(("DE Berlin", "secret", "de.example.com"), (saved.Remarks, saved.Password, saved.Server));
     }
 
@@ -191,12 +197,7 @@ public class UiTests
         Dispatcher.UIThread.RunJobs();
         main.GetVisualDescendants().OfType<ComboBox>().Single(c => c.ItemCount == 3).SelectedIndex = 2;
         Dispatcher.UIThread.RunJobs();
-        main.GetVisualDescendants().OfType<Button>().First(b => ToolTip.GetTip(b) as string == T.S("acc_save"))
-            .RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
-        Dispatcher.UIThread.RunJobs();
-        var store = new ProfileStore();
-        store.Load();
-        Assert.Equal(second, store.Profiles.Single(p => p.Guid == guid).PolicyGroupSubscriptionId);
+        Assert.Equal(second, PressSave(main, guid).PolicyGroupSubscriptionId);
     }
 
     [AvaloniaFact]
