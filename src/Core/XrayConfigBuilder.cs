@@ -41,7 +41,7 @@ internal static class XrayConfigBuilder
     {
         var root = new JsonObject
         {
-            ["log"] = new JsonObject { ["loglevel"] = HbSettings.GetString("pref_core_loglevel", "warning") },
+            ["log"] = new JsonObject { ["loglevel"] = HbSettings.GetString(HbSettings.Loglevel, "warning") },
             ["inbounds"] = Inbounds(),
         };
         var outbounds = new JsonArray();
@@ -61,13 +61,13 @@ internal static class XrayConfigBuilder
     {
         var sniff = new JsonObject
         {
-            ["enabled"] = HbSettings.GetBool("pref_sniffing_enabled", true),
+            ["enabled"] = HbSettings.GetBool(HbSettings.Sniffing, true),
             ["destOverride"] = new JsonArray("http", "tls"),
-            ["routeOnly"] = HbSettings.GetBool("pref_route_only_enabled", false),
+            ["routeOnly"] = HbSettings.GetBool(HbSettings.RouteOnly, false),
         };
-        var listen = HbSettings.GetBool("pref_proxy_sharing_enabled", false) ? "0.0.0.0" : "127.0.0.1";
+        var listen = HbSettings.GetBool(HbSettings.ProxySharing, false) ? "0.0.0.0" : "127.0.0.1";
         var user = HbSettings.GetSocksUsername();
-        var socks = new JsonObject { ["udp"] = HbSettings.GetBool("pref_socks_enable_udp", true), ["auth"] = user is null ? "noauth" : "password" };
+        var socks = new JsonObject { ["udp"] = HbSettings.GetBool(HbSettings.SocksUdp, true), ["auth"] = user is null ? "noauth" : "password" };
         if (user is not null)
             socks["accounts"] = new JsonArray(new JsonObject { ["user"] = user, ["pass"] = HbSettings.GetSocksPassword() ?? "" });
         var list = new JsonArray
@@ -132,7 +132,7 @@ internal static class XrayConfigBuilder
     {
         string[] strategies = ["AsIs", "UseIP", "UseIPv4", "UseIPv6"];
         var o = new JsonObject();
-        if (int.TryParse(HbSettings.GetString(HbSettings.ResolveMethod, "1"), out var m) && m >= 0 && m < strategies.Length)
+        if (int.TryParse(HbSettings.GetString(HbSettings.ResolveMethod, HbSettings.DefaultResolveMethod), out var m) && m >= 0 && m < strategies.Length)
             o["domainStrategy"] = strategies[m];
         if (dialer != null) o["dialerProxy"] = dialer;
         return o;
@@ -191,10 +191,10 @@ internal static class XrayConfigBuilder
         var ob = new JsonObject { ["tag"] = tag, ["protocol"] = protocol, ["settings"] = settings };
         if (protocol != "wireguard") ob["streamSettings"] = Stream(p, dialer);
         else ob["streamSettings"] = new JsonObject { ["sockopt"] = Sockopt(dialer) };
-        if (HbSettings.GetBool("pref_mux_enabled", false) && protocol is "vmess" or "vless" && string.IsNullOrEmpty(p.Flow))
+        if (HbSettings.GetBool(HbSettings.Mux, false) && protocol is "vmess" or "vless" && string.IsNullOrEmpty(p.Flow))
             ob["mux"] = new JsonObject
             {
-                ["enabled"] = true, ["concurrency"] = int.TryParse(HbSettings.GetString("pref_mux_concurrency", "8"), out var c) ? c : 8,
+                ["enabled"] = true, ["concurrency"] = int.TryParse(HbSettings.GetString(HbSettings.MuxConcurrency, "8"), out var c) ? c : 8,
                 ["xudpConcurrency"] = int.TryParse(HbSettings.GetString(HbSettings.MuxXudp, "8"), out var x) ? x : 8,
                 ["xudpProxyUDP443"] = HbSettings.GetString(HbSettings.MuxQuic, "reject"),
             };
@@ -282,7 +282,7 @@ internal static class XrayConfigBuilder
         rules.Add(last);
         var routing = new JsonObject
         {
-            ["domainStrategy"] = HbSettings.GetString("pref_routing_domain_strategy", HbRouting.DomainStrategies[0]),
+            ["domainStrategy"] = HbSettings.GetString(HbSettings.RoutingDomainStrategy, HbRouting.DomainStrategies[0]),
             ["rules"] = rules,
         };
         if (balancers.Count > 0) routing["balancers"] = balancers;
@@ -298,7 +298,7 @@ internal static class XrayConfigBuilder
         foreach (var s in HbSettings.GetDomesticDnsServers())
             servers.Add(direct.Count == 0 ? s : new JsonObject { ["address"] = s, ["domains"] = new JsonArray(direct.Select(d => (JsonNode)d).ToArray()), ["skipFallback"] = true });
         var dns = new JsonObject { ["servers"] = servers, ["tag"] = HbRouting.TagDomesticDns };
-        var hosts = HbSettings.GetString("pref_dns_hosts", "");
+        var hosts = HbSettings.GetString(HbSettings.DnsHosts, "");
         if (hosts.Length > 0)
         {
             var h = new JsonObject();

@@ -35,7 +35,7 @@ internal static class HbAutostart
         if (exe.Length == 0) return;
         // The minimized preference is read here, so changing it takes effect only after Enable
         // runs again.
-        var min = HbSettings.GetBool("pref_autostart_minimized", false);
+        var min = HbSettings.GetBool(HbSettings.AutostartMinimized, false);
         using var key = Registry.CurrentUser.CreateSubKey(RunKey);
         if (key == null) return;
         // The path is quoted so spaces survive, and the flag follows it, as in "C:\Apps\HB.exe"

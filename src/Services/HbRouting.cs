@@ -73,7 +73,7 @@ internal static class HbRouting
         {
             if (!File.Exists(DbPath))
             {
-                ResetFromPreset("custom_routing_white_russia");   // kPresetAssets[0]
+                ResetFromPreset(Presets[0].File);
             }
         }
         catch (Exception ex)

@@ -81,8 +81,8 @@ internal class HbSession
 
     public bool LoginDone
     {
-        get => HbSettings.GetBool("loginDone", false);
-        set => HbSettings.SetBool("loginDone", value);
+        get => HbSettings.GetBool(HbSettings.LoginDone, false);
+        set => HbSettings.SetBool(HbSettings.LoginDone, value);
     }
 
     public void Clear()

@@ -95,7 +95,7 @@ namespace TelriRel.Services
             HbLog.Add("app", "connect " + p.Remarks);
 
             // TUN only applies on elevated Windows; otherwise quietly fall back to proxy mode.
-            bool wantTun = HbSettings.GetBool("pref_tun_enabled", false);
+            bool wantTun = HbSettings.GetBool(HbSettings.TunEnabled, false);
             string tunWhy;
             // Reset on every start so that a fallback from a previous session does not force proxy
             // mode now.
@@ -129,7 +129,7 @@ namespace TelriRel.Services
                     return;
                 }
 
-                if (!System.IO.File.Exists(XrayRunner.ExePath))
+                if (!File.Exists(XrayRunner.ExePath))
                 {
                     Fail((T.Lang == "ru" ? "Не найден " : "Missing ") + "xray.exe");
                     return;
@@ -349,7 +349,7 @@ namespace TelriRel.Services
         {
             // Any error reading the setting counts as off, because this is called from teardown
             // paths that must not throw.
-            try { return HbSettings.GetBool("pref_tun_enabled", false); }
+            try { return HbSettings.GetBool(HbSettings.TunEnabled, false); }
             catch { return false; }
         }
 
@@ -361,9 +361,9 @@ namespace TelriRel.Services
 
         string BindErrorText()
         {
-            // Uses the port the runner detected in the bind failure, or 10808 when it reported
-            // none.
-            int port = runner.BindPort ?? 10808;
+            // Uses the port the runner detected in the bind failure, or the default socks port when
+            // it reported none.
+            int port = runner.BindPort ?? HbSettings.DefaultSocksPort;
             return T.Lang == "ru"
                 ? $"Порт {port} уже занят — xray не запустился.\nЗакройте другое VPN-приложение (v2RayTun, v2rayNG, Nekoray)\nили смените порт в настройках ядра."
                 : $"Port {port} is already in use — xray failed to start.\nClose the other VPN app (v2RayTun, v2rayNG, Nekoray)\nor change the port in core settings.";
