@@ -18,13 +18,13 @@ public class CoreTests
     {
         TestApp.ResetSettings();
         var store = new ProfileStore();
-        foreach (var l in links) store.EncodeServerConfig("", LinkParser.ParseLine(l)!);
+        foreach (var l in links) store.SaveServer("", LinkParser.ParseLine(l)!);
         return store;
     }
 
     static JsonNode Built(ProfileStore store, Profile p)
     {
-        var guid = store.EncodeServerConfig("", p);
+        var guid = store.SaveServer("", p);
         var (ok, text, err) = XrayConfigBuilder.BuildForGuid(store, guid);
         Assert.True(ok, err);
         return JsonNode.Parse(text)!;

@@ -174,7 +174,7 @@ public class UiTests
         var main = Start();
         main.VM.ImportText(Links);
         var chain = new Profile { ConfigType = "PROXYCHAIN", Remarks = "Chain", ProxyChainProfiles = "NL Amsterdam,DE Frankfurt" };
-        var guid = main.VM.Store.EncodeServerConfig("", chain);
+        var guid = main.VM.Store.SaveServer("", chain);
         main.VM.ReloadAll();
         main.DevOpenEditor(guid);
         Dispatcher.UIThread.RunJobs();
@@ -191,7 +191,7 @@ public class UiTests
         var main = Start();
         HbSubs.UpsertByUrl("https://one.example.com/s", "Home");
         var second = HbSubs.UpsertByUrl("https://two.example.com/s", "Home");
-        var guid = main.VM.Store.EncodeServerConfig("", new Profile { ConfigType = "POLICYGROUP", Remarks = "G", PolicyGroupType = "0" });
+        var guid = main.VM.Store.SaveServer("", new Profile { ConfigType = "POLICYGROUP", Remarks = "G", PolicyGroupType = "0" });
         main.VM.ReloadAll();
         main.DevOpenEditor(guid);
         Dispatcher.UIThread.RunJobs();

@@ -112,7 +112,7 @@ namespace TelriRel.Services
         /// Картинка по пути из кабинета (логотип бренда): GET пути относительно базового адреса API.
         /// Байты или null; демо — null.
         public static async Task<byte[]> LoadImageBytes(string path, string token,
-            System.Threading.CancellationToken ct = default)
+            CancellationToken ct = default)
         {
             // Demo mode has no images, so callers must handle null.
             if (Demo) return null;
@@ -123,7 +123,7 @@ namespace TelriRel.Services
                 if (!string.IsNullOrWhiteSpace(token))
                     req.Headers.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", token);
                 // ResponseHeadersRead lets the status be checked before the body is downloaded.
-                using var res = await Http.SendAsync(req, System.Net.Http.HttpCompletionOption.ResponseHeadersRead, ct);
+                using var res = await Http.SendAsync(req, HttpCompletionOption.ResponseHeadersRead, ct);
                 if (!res.IsSuccessStatusCode) return null;
                 byte[] b = await res.Content.ReadAsByteArrayAsync(ct);
                 // The size is checked only after the whole body is read. An empty body or one over

@@ -72,8 +72,8 @@ internal class HbCoreContext
 
     /// <summary>
     /// POLICYGROUP is typed PolicyGroup whatever its member count. Chains and plain profiles become
-    /// Chain with two or more resolved profiles, otherwise Single. For example, a chain "A, B" with
-    /// both valid gives Chain [B, A], and with only A valid gives Single [A].
+    /// ProxyChain with two or more resolved profiles, otherwise Normal. For example, a chain "A, B"
+    /// with both valid gives ProxyChain [B, A], and with only A valid gives Normal [A].
     /// </summary>
     private static HbResolvedOutbound? ResolveOutbound(ProfileStore store, string tag, Profile profile)
     {

@@ -2,8 +2,6 @@
  * Classifies a resolved proxy entry as plain, policy group or proxy chain, each pinned to a fixed
  * integer value.
  */
-using System.Text.Json.Serialization;
-
 namespace TelriRel.Services;
 
 internal enum HbResolvedType

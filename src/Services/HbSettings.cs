@@ -16,7 +16,7 @@ using System.Text.Json;
 namespace TelriRel.Services
 {
     // The app's settings: a tiny JSON key/value store (settings.json) in the profile data dir,
-    // giving every in-app setting a single source of truth ({@code pref_*} keys).
+    // giving every in-app setting a single source of truth (pref_* keys).
     internal static class HbSettings
     {
         /// <summary>

@@ -3,8 +3,6 @@
  * initializers supply the values a new instance starts with.
  */
 using System;
-using System.Net.Http;
-using System.Text.Json;
 
 namespace TelriRel.Services
 {

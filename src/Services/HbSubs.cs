@@ -97,7 +97,7 @@ internal static class HbSubs
     /// </summary>
     public static int EnableAutoUpdateForAllOnce()
     {
-        if (HbSettings.GetBool("migration_subscription_auto_update_all_v1")) return 0;
+        if (HbSettings.GetBool(HbSettings.AutoEnableSubscriptionsMigrated)) return 0;
         var subs = Load();
         var changed = 0;
         foreach (var sub in subs)
@@ -110,8 +110,8 @@ internal static class HbSubs
         }
         if (changed > 0) Save(subs);
         // The preference and flag are set even when nothing changed, so the pass runs only once.
-        HbSettings.SetBool("pref_update_subscription", true);
-        HbSettings.SetBool("migration_subscription_auto_update_all_v1", true);
+        HbSettings.SetBool(HbSettings.UpdateSubscription, true);
+        HbSettings.SetBool(HbSettings.AutoEnableSubscriptionsMigrated, true);
         HbLog.Add("sub", $"enabled auto-update for {changed} existing subscriptions");
         return changed;
     }
@@ -190,7 +190,7 @@ internal static class HbSubs
 
     // ── Fetch + parse ─────────────────────────────────────────────────────
 
-    private static string Scope(TelriRel.Models.Profile p) =>
+    private static string Scope(Profile p) =>
         string.IsNullOrEmpty(p.SubId) ? DefaultId : p.SubId;
 
     /// <summary>
@@ -402,13 +402,13 @@ internal static class HbSubs
                 catch { filterRegex = new Regex("(?!)"); } // matches nothing
             }
 
-            var parsed = new List<Models.Profile>();
+            var parsed = new List<Profile>();
             // Lines are walked from last to first and CommitBatch reverses them again, so the
             // stored order follows the subscription text.
             foreach (var line in lines.AsEnumerable().Reverse())
             {
                 if (line.StartsWith("v2rayn://", StringComparison.OrdinalIgnoreCase)) continue;
-                Models.Profile? p;
+                Profile? p;
                 // A line that throws or yields null is skipped on its own, so one bad line does
                 // not fail the batch.
                 try { p = LinkParser.ParseLine(line); }
@@ -448,7 +448,7 @@ internal static class HbSubs
     /// between subscription refreshes, follow the best-matching replacement instead
     /// of losing the active server every time the provider changes one field.
     /// </summary>
-    private static void CommitBatch(List<TelriRel.Models.Profile> parsed, string subId, ProfileStore store)
+    private static void CommitBatch(List<Profile> parsed, string subId, ProfileStore store)
     {
         var old = store.Profiles.Where(p => Scope(p) == subId).ToList();
         // The new block goes where the first old row sat, or at the end when there were no old
@@ -490,9 +490,9 @@ internal static class HbSubs
     /// port but a new password is caught by the server-and-port step.
     /// </summary>
     private static string? FindReplacement(
-        List<TelriRel.Models.Profile> profiles,
+        List<Profile> profiles,
         string? current,
-        TelriRel.Models.Profile? selected)
+        Profile? selected)
     {
         if (profiles.Count == 0) return null;
         if (string.IsNullOrWhiteSpace(current)) return profiles[0].Guid;

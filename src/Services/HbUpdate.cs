@@ -47,7 +47,7 @@ internal static class HbUpdate
         if (string.IsNullOrEmpty(body))
             throw new InvalidOperationException("Failed to get response");
 
-        string version, body2;
+        string version, notes;
         bool pre;
         string? dl = null;
         try
@@ -56,7 +56,7 @@ internal static class HbUpdate
             var root = doc.RootElement;
             var tag = root.TryGetProperty("tag_name", out var t) ? (t.GetString() ?? "") : "";
             version = tag.StartsWith("v") ? tag.Substring(1) : tag;
-            body2 = root.TryGetProperty("body", out var b) ? (b.GetString() ?? "") : "";
+            notes = root.TryGetProperty("body", out var b) ? (b.GetString() ?? "") : "";
             pre = root.TryGetProperty("prerelease", out var pb) && pb.ValueKind == JsonValueKind.True;
             if (root.TryGetProperty("assets", out var assets) && assets.ValueKind == JsonValueKind.Array)
             {
@@ -76,7 +76,7 @@ internal static class HbUpdate
         var current = CurrentVersion();
         HbLog.Add("update", "feed version: " + version + " (current: " + current + ")");
         if (version.Length > 0 && CompareVersions(version, current) > 0 && dl != null)
-            return new Result(true, version, body2, dl, pre);
+            return new Result(true, version, notes, dl, pre);
 
         return new Result(false, null, null, null, false);
     }
@@ -139,7 +139,7 @@ internal static class HbUpdate
         // Download: direct first, then via the local HTTP proxy
         if (!await DownloadFileAsync(url, zip, null, progress))
         {
-            var proxy = new WebProxy("http://127.0.0.1:" + 10809.ToString());
+            var proxy = new WebProxy("http://127.0.0.1:" + 10809);
             if (!await DownloadFileAsync(url, zip, proxy, progress))
                 return false;
         }
@@ -233,7 +233,7 @@ internal static class HbUpdate
     {
         try
         {
-            using var http = new HttpClient { Timeout = System.TimeSpan.FromSeconds(5) };
+            using var http = new HttpClient { Timeout = TimeSpan.FromSeconds(5) };
             using var resp = await http.GetAsync(url);
             return resp.IsSuccessStatusCode ? await resp.Content.ReadAsStringAsync() : null;
         }
@@ -244,8 +244,8 @@ internal static class HbUpdate
     {
         try
         {
-            var handler = new HttpClientHandler { Proxy = new WebProxy("http://127.0.0.1:" + 10809.ToString()), UseProxy = true };
-            using var http = new HttpClient(handler) { Timeout = System.TimeSpan.FromSeconds(5) };
+            var handler = new HttpClientHandler { Proxy = new WebProxy("http://127.0.0.1:" + 10809), UseProxy = true };
+            using var http = new HttpClient(handler) { Timeout = TimeSpan.FromSeconds(5) };
             using var resp = await http.GetAsync(url);
             return resp.IsSuccessStatusCode ? await resp.Content.ReadAsStringAsync() : null;
         }

@@ -56,7 +56,7 @@ internal static class HbWebDav
             using var content = new ByteArrayContent(bytes);
             content.Headers.ContentType = new MediaTypeHeaderValue("application/zip");
             using var resp = await http.PutAsync(remote, content);
-            HbLog.Add("webdav", "upload " + remote + " -> " + ((int)resp.StatusCode).ToString());
+            HbLog.Add("webdav", "upload " + remote + " -> " + (int)resp.StatusCode);
             return resp.IsSuccessStatusCode;
         }
         catch (Exception ex)
@@ -79,7 +79,7 @@ internal static class HbWebDav
             using var resp = await http.GetAsync(remote, HttpCompletionOption.ResponseHeadersRead);
             if (!resp.IsSuccessStatusCode)
             {
-                HbLog.Add("webdav", "download " + remote + " -> " + ((int)resp.StatusCode).ToString());
+                HbLog.Add("webdav", "download " + remote + " -> " + (int)resp.StatusCode);
                 return false;
             }
             Directory.CreateDirectory(Path.GetDirectoryName(destFile)!);
@@ -131,7 +131,7 @@ internal static class HbWebDav
                     var code = (int)resp.StatusCode;
                     if (code == 201 || code == 405 || code == 409)
                         continue;
-                    HbLog.Add("webdav", "MKCOL " + mkUrl + " -> " + code.ToString());
+                    HbLog.Add("webdav", "MKCOL " + mkUrl + " -> " + code);
                 }
                 catch { }
             }

@@ -28,7 +28,7 @@ internal static class LinkParser
     /// </summary>
     public static (List<Profile> profiles, int skipped) ParseImportText(string text)
     {
-        var lines = text.Split(new[] { '\r', '\n' }, System.StringSplitOptions.RemoveEmptyEntries)
+        var lines = text.Split(new[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries)
                         .Select(l => l.Trim()).Where(l => l.Length > 0).ToList();
         // The base64 fallback applies only when every line lacks "://". The lines are joined
         // without separators, so a block wrapped over several lines decodes as one string. If
@@ -38,7 +38,7 @@ internal static class LinkParser
         {
             var dec = TryB64(string.Concat(lines));
             if (dec != null)
-                lines = dec.Split(new[] { '\r', '\n' }, System.StringSplitOptions.RemoveEmptyEntries)
+                lines = dec.Split(new[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries)
                            .Select(l => l.Trim()).Where(l => l.Length > 0).ToList();
         }
         var outp = new List<Profile>();
@@ -55,7 +55,7 @@ internal static class LinkParser
 
     public static Profile? ParseLine(string line)
     {
-        var pos = line.IndexOf("://", System.StringComparison.Ordinal);
+        var pos = line.IndexOf("://", StringComparison.Ordinal);
         // A separator at position 0 or 1 leaves a scheme shorter than the two letters of "ss", so
         // such lines are rejected. The scheme match is case-insensitive, and unknown schemes give
         // null.
@@ -96,8 +96,7 @@ internal static class LinkParser
         var insec = new[] { "insecure", "allowInsecure", "allow_insecure" };
         // Insecure becomes true when any of the three spellings equals "1"; every other case,
         // including a missing key, leaves it false.
-        c.Insecure = insec.Any(k => Get(q, k) == "1") ? true
-                   : insec.Any(k => Get(q, k) == "0") ? false : false;
+        c.Insecure = insec.Any(k => Get(q, k) == "1");
         c.Sni       = Get(q, "sni");
         c.FingerPrint = Get(q, "fp");
         c.Alpn      = Get(q, "alpn");
@@ -119,7 +118,7 @@ internal static class LinkParser
     private static Dictionary<string, string> QueryOf(string rawQuery)
     {
         var d = new Dictionary<string, string>();
-        foreach (var part in rawQuery.Split('&', System.StringSplitOptions.RemoveEmptyEntries))
+        foreach (var part in rawQuery.Split('&', StringSplitOptions.RemoveEmptyEntries))
         {
             var i = part.IndexOf('=');
             if (i >= 0)
@@ -230,7 +229,7 @@ internal static class LinkParser
     private static Profile? ParseSocks(string str, string type)
     {
         // Serves socks, socks5 and http links; ConfigType comes from the caller's type argument.
-        SplitLink(str, str.StartsWith("socks", System.StringComparison.OrdinalIgnoreCase) ? "socks" : "http",
+        SplitLink(str, str.StartsWith("socks", StringComparison.OrdinalIgnoreCase) ? "socks" : "http",
             out var main, out _, out var frag);
         var server = main;
         // A body with neither '@' nor ':' cannot hold host:port, so it is tried as base64 of the
@@ -272,20 +271,20 @@ internal static class LinkParser
         {
             // Links with '@' are parsed like VLESS, but Method defaults to "auto" instead of
             // "none".
-            SplitLink(str, "vmess://", out var main2, out var query2, out var frag2);
-            var a = main2.IndexOf('?');
-            var (user2, host2, port2) = SplitAuthority(a >= 0 ? main2[..a] : main2);
-            if (user2 == null || host2 == null || port2 == null) return null;
-            var p2 = new Profile { ConfigType = "VMESS", Link = str };
-            p2.Remarks = Unesc(frag2);
-            if (p2.Remarks.Length == 0) p2.Remarks = "none";
-            p2.Server = ToIdn(host2);
-            p2.ServerPort = port2;
-            p2.Password = Unesc(user2);
-            var q2 = QueryOf(query2);
-            p2.Method = Get(q2, "encryption") ?? "auto";
-            QueryInto(p2, q2);
-            return p2;
+            SplitLink(str, "vmess://", out var main, out var query, out var frag);
+            var a = main.IndexOf('?');
+            var (user, host, port) = SplitAuthority(a >= 0 ? main[..a] : main);
+            if (user == null || host == null || port == null) return null;
+            var p = new Profile { ConfigType = "VMESS", Link = str };
+            p.Remarks = Unesc(frag);
+            if (p.Remarks.Length == 0) p.Remarks = "none";
+            p.Server = ToIdn(host);
+            p.ServerPort = port;
+            p.Password = Unesc(user);
+            var q = QueryOf(query);
+            p.Method = Get(q, "encryption") ?? "auto";
+            QueryInto(p, q);
+            return p;
         }
         // Otherwise the body up to '#' must be base64 of a JSON object. Anything that does not
         // decode to text starting with '{' is rejected before parsing, and a JSON parse failure
@@ -336,7 +335,7 @@ internal static class LinkParser
     // "body[?query][#frag]" после схемы: выделяет три части.
     private static void SplitLink(string str, string scheme, out string main, out string query, out string frag, int schemeLen = -1)
     {
-        var bodyStart = schemeLen >= 0 ? schemeLen : str.IndexOf("://", System.StringComparison.Ordinal) + 3;
+        var bodyStart = schemeLen >= 0 ? schemeLen : str.IndexOf("://", StringComparison.Ordinal) + 3;
         var rest = str[bodyStart..];
         // The fragment is cut at the first '#' before the query is looked for, so a '?' inside the
         // name stays in the fragment. Example: "host:1?a=b#x?y" gives main "host:1", query "a=b",
@@ -389,7 +388,7 @@ internal static class LinkParser
 
     private static string Unesc(string s)
     {
-        try { return System.Uri.UnescapeDataString(s); } catch { return s; }
+        try { return Uri.UnescapeDataString(s); } catch { return s; }
     }
 
     private static string ToIdn(string host)

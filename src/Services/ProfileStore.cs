@@ -1,7 +1,7 @@
 /*
  * Keeps the profile list and the selected guid in memory and persists both, wrapped in StoreDto,
  * as indented JSON in profiles.json under the user's application-data folder. Per-profile raw text
- * is kept separately as raw/<guid>.json. EncodeServerConfig and RemoveServer save after each
+ * is kept separately as raw/<guid>.json. SaveServer and RemoveServer save after each
  * change, and Load must be called to pick up earlier state. File errors are swallowed, so callers
  * never see I/O exceptions.
  */
@@ -72,7 +72,7 @@ internal class ProfileStore
     /// unknown editGuid instead appends config with a fresh guid and the current Unix time in
     /// milliseconds. Returns the guid now stored on config.
     /// </summary>
-    public string EncodeServerConfig(string editGuid, Profile config)
+    public string SaveServer(string editGuid, Profile config)
     {
         var i = Profiles.FindIndex(p => p.Guid == editGuid);
         if (editGuid.Length > 0 && i >= 0)

@@ -54,7 +54,7 @@ internal static class TcpPing
         // The probe runs when no pin was made, or when a pinned connect looked too fast under TUN.
         // Example: with TUN up, a pin made and a 2 ms connect, the connect is suspect, so the
         // proxy GET is timed; a 30 ms connect skips the probe.
-        if ((!pinned || suspectShortCircuit)) try
+        if (!pinned || suspectShortCircuit) try
         {
             var handler = new SocketsHttpHandler
             {
@@ -67,7 +67,6 @@ internal static class TcpPing
             // Only the headers are awaited, so a reply with any HTTP status counts. A proxy error
             // or HttpClient timeout throws and leaves proxyMs at -1.
             using var resp = await http.SendAsync(req, HttpCompletionOption.ResponseHeadersRead);
-            _ = resp.StatusCode;
             proxyMs = sw2.ElapsedMilliseconds;
             usedProxy = true;
         }

@@ -175,7 +175,7 @@ internal class ServerChainWindow : ServerEditorBase
         if ((entry.SubId ?? "").Length == 0 && (subscriptionId ?? "").Length > 0) entry.SubId = subscriptionId;
         // The guid returned by the store is exposed as SavedGuid, and RestartService repeats
         // whether the service was running when the editor opened.
-        SavedGuid = store.EncodeServerConfig(editGuid, entry);
+        SavedGuid = store.SaveServer(editGuid, entry);
         RestartService = isRunning;
         RequestClose();
     }

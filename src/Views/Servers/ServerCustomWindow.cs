@@ -124,7 +124,7 @@ namespace TelriRel.Views.Servers
             profile.Description = HbServerUtil.GenerateDescription(profile);
             // The raw JSON is saved under the guid that encoding returns, so a later edit of this
             // server reloads the same text.
-            SavedGuid = store.EncodeServerConfig(editGuid, profile);
+            SavedGuid = store.SaveServer(editGuid, profile);
             store.SetRaw(SavedGuid, content);
             // A restart is requested only when isRunning is set.
             RestartService = isRunning;

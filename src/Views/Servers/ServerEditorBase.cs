@@ -536,7 +536,7 @@ internal abstract class ServerEditorBase : HbChromeWindow
 
         // Passing editGuid, which is "" for a new entry, lets the store choose between updating
         // and adding, and the guid it returns is kept for the caller.
-        SavedGuid = store.EncodeServerConfig(editGuid, profile);
+        SavedGuid = store.SaveServer(editGuid, profile);
         // Saving while running marks the service for restart by the caller.
         RestartService = isRunning;       // 运行中保存 → 调用方重启 core
         RequestClose();

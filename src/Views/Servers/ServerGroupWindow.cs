@@ -176,7 +176,7 @@ namespace TelriRel.Views.Servers
             // an empty filter leaves a trailing " - ".
             c.Description = $"{typeEntries[ti]} - {subDisplay[si]} - {c.PolicyGroupFilter}";
 
-            SavedGuid = store.EncodeServerConfig(editGuid, c);
+            SavedGuid = store.SaveServer(editGuid, c);
             RestartService = isRunning;
             RequestClose();
             // Nothing is awaited; this line only satisfies the async override.
