@@ -3,8 +3,8 @@
  * Network and store work runs on the calling thread. Anything that touches the view model's list
  * is posted to Avalonia's UI dispatcher and awaited through a TaskCompletionSource, so callers
  * resume only after that UI work has run. The timer handler repaints the mode bar, advances the
- * connection time measured from t0, and at most once a minute silently updates subscriptions that
- * are due. Navigation helpers build a page and pass it to Navigate, and any exception thrown while
+ * connection time measured from connectedAt, and at most once a minute silently updates
+ * subscriptions that are due. Navigation helpers build a page and pass it to Navigate, and any exception thrown while
  * doing so is swallowed.
  */
 using Avalonia;
@@ -247,14 +247,14 @@ public partial class MainWindow : HbChromeWindow
         // Restarts the elapsed-time origin that OnTimerTick passes to vm.Tick, and only when
         // connected.
         if (vm.Vpn.State == VpnState.Connected)
-            Dispatcher.UIThread.Post(() => t0 = DateTime.UtcNow);
+            Dispatcher.UIThread.Post(() => connectedAt = DateTime.UtcNow);
     }
 
     private void OnTimerTick(object? sender, EventArgs e)
     {
         PaintModeBar();
-        // The elapsed time is measured from t0, which ResetTimerIfConnected moves.
-        if (vm.IsRunning) vm.Tick(DateTime.UtcNow - t0);
+        // The elapsed time is measured from connectedAt, which ResetTimerIfConnected moves.
+        if (vm.IsRunning) vm.Tick(DateTime.UtcNow - connectedAt);
         if (IsVisible && WindowState != WindowState.Minimized && ReferenceEquals(frame.Content, homePage))
         {
             // The balance is checked at most every 60 seconds, and only while the home page is

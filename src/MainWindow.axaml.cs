@@ -43,7 +43,7 @@ public partial class MainWindow : Views.HbChromeWindow
     /// UTC moment the current connection reached Connected; each tick passes now minus this value
     /// to vm.Tick as the elapsed uptime.
     /// </summary>
-    private DateTime t0;
+    private DateTime connectedAt;
     /// <summary>
     /// Last subscription check time; the tick compares against it so HbSubs.AnyDue is asked at most
     /// about once a minute.
@@ -162,17 +162,17 @@ public partial class MainWindow : Views.HbChromeWindow
                 $"Added: {added}" + (failed > 0 ? $", failed: {failed}" : ""))));
 
         vm.PropertyChanged += OnVmChanged;
-        // Only the Connected transition is handled; t0 is written on the UI thread, the same
-        // thread where the timer reads it.
+        // Only the Connected transition is handled; connectedAt is written on the UI thread, the
+        // same thread where the timer reads it.
         vm.Vpn.StateChanged += () =>
         {
             if (vm.Vpn.State == VpnState.Connected)
-                Dispatcher.UIThread.Post(() => t0 = DateTime.UtcNow);
+                Dispatcher.UIThread.Post(() => connectedAt = DateTime.UtcNow);
         };
         timer.Tick += (_, _) =>
         {
             PaintModeBar();
-            if (vm.IsRunning) vm.Tick(DateTime.UtcNow - t0);
+            if (vm.IsRunning) vm.Tick(DateTime.UtcNow - connectedAt);
             // The badge refresh is skipped while the window is hidden, minimized or showing
             // another page, and otherwise waits for 60 seconds since balanceCheck.
             if (IsVisible && WindowState != WindowState.Minimized && frame.Content == homePage)

@@ -58,16 +58,16 @@ internal class Program
         {
             // The optional second argument is imported before listing, then every group is walked
             // in index order.
-            var appTabs = new ViewModels.MainViewModel();
-            if (args.Length >= 2) appTabs.ImportText(args[1]);
-            for (int i = 0; i < appTabs.Groups.Count; i++)
+            var vm = new ViewModels.MainViewModel();
+            if (args.Length >= 2) vm.ImportText(args[1]);
+            for (int i = 0; i < vm.Groups.Count; i++)
             {
                 // The loop reads SelectedSubId and Servers right after switching, as the state for
                 // group i; output looks like "TAB 0 [name] sub=... n=3" followed by one indented
                 // line per server, prefixed with [code] when it has a flag.
-                appTabs.SwitchGroup(i);
-                Console.WriteLine($"TAB {i} [{appTabs.Groups[i]}] sub={appTabs.SelectedSubId} n={appTabs.Servers.Count}");
-                foreach (var s in appTabs.Servers)
+                vm.SwitchGroup(i);
+                Console.WriteLine($"TAB {i} [{vm.Groups[i]}] sub={vm.SelectedSubId} n={vm.Servers.Count}");
+                foreach (var s in vm.Servers)
                     Console.WriteLine($"  {(s.HasFlag ? "["+s.FlagCode+"] " : "")}{s.RemarksRest} <{s.TypeDescription}>");
             }
             return;

@@ -98,12 +98,12 @@ namespace TelriRel.Views.Servers
             string port = "";
             try
             {
-                (string, string, string) parsed = HbServerUtil.ParseCustom(content);
-                server = parsed.Item2 ?? "";
-                port = parsed.Item3 ?? "";
+                var parsed = HbServerUtil.ParseCustom(content);
+                server = parsed.host ?? "";
+                port = parsed.port ?? "";
                 if (remarks.Length == 0)
                 {
-                    remarks = parsed.Item1;
+                    remarks = parsed.name;
                 }
             }
             catch (Exception ex)
