@@ -88,7 +88,7 @@ internal partial class CabinetWindow : HbPage
         var mInfo = JObj(summary?["maintenance_info"]);
         // The tag and token are captured here so that image loads started below can discard
         // results that arrive after liveTag changes.
-        object? tag = liveTag; string? tok2 = token;
+        object? tag = liveTag; string? tok = token;
 
         // news
         for (int i = 0; i < news.Count; i++)
@@ -103,7 +103,7 @@ internal partial class CabinetWindow : HbPage
             string img = JStr(it, "image_url");
             // BuildImage adds its placeholder to body at once, so an item with both a title and an
             // image counts as two controls in the check below.
-            if (img.Length > 0) BuildImage(body, img, tag, tok2, () => OpenNewsImage(it, tok2));
+            if (img.Length > 0) BuildImage(body, img, tag, tok, () => OpenNewsImage(it, tok));
             // A single control is added directly; otherwise the item's controls are grouped in one
             // StackPanel with 8 spacing so they stay together.
             if (body.Count == 1) s.Body.Children.Add(body[0]);
@@ -416,16 +416,16 @@ internal partial class CabinetWindow : HbPage
                     {
                         // Sends an empty body and reads the token field at click time, not the tok
                         // captured when the screen was built.
-                        HbApiResult r2 = await HbApiClient.Request("POST", "billing/payment-session", new Dictionary<string, object?>(), token);
+                        HbApiResult r = await HbApiClient.Request("POST", "billing/payment-session", new Dictionary<string, object?>(), token);
                         await Dispatcher.UIThread.InvokeAsync(async () =>
                         {
                             try
                             {
                                 // A reply for a screen that Render has left is dropped.
                                 if (ct.IsCancellationRequested) return;
-                                if (!r2.Success && r2.Status == 401) { OnSessionLost(true); return; }
-                                if (!r2.Success) { await CabKit.ErrorDialog(Host, r2.ErrorMessage ?? L("hb_cab_request_failed")); return; }
-                                string payUrl = JStr(JObj(r2.Data), "url");
+                                if (!r.Success && r.Status == 401) { OnSessionLost(true); return; }
+                                if (!r.Success) { await CabKit.ErrorDialog(Host, r.ErrorMessage ?? L("hb_cab_request_failed")); return; }
+                                string payUrl = JStr(JObj(r.Data), "url");
                                 // An error dialog appears when the reply has no url or when
                                 // CabKit.OpenHttps returns false.
                                 if (payUrl.Length == 0 || !CabKit.OpenHttps(payUrl))

@@ -384,7 +384,7 @@ internal partial class CabinetWindow : HbPage
                 CabRoute.Telegram => TelegramScreen(ct),
                 CabRoute.Legacy => LegacyScreen(),
                 CabRoute.BindEmailFresh => BindEmailScreen(),
-                CabRoute.BindVerify v2 => BindVerifyScreen(v2.Email),
+                CabRoute.BindVerify b => BindVerifyScreen(b.Email),
                 CabRoute.Dashboard => DashboardScreen(ct),
                 CabRoute.Services => ServicesScreen(ct),
                 CabRoute.ServiceDetail d => ServiceDetailScreen(d.Usi, ct),

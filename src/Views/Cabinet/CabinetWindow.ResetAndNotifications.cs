@@ -62,9 +62,9 @@ internal partial class CabinetWindow : HbPage
 					if (!res.Success && res.Status == 401) { OnSessionLost(true); return; }
 					if (!res.Success) { await CabKit.ErrorDialog(Host, res.ErrorMessage ?? L("hb_cab_request_failed")); return; }
 					s.Body.Children.Clear();
-					var cs = JArr(res.Data).OfType<System.Text.Json.Nodes.JsonObject>().ToList();
-					if (cs.Count == 0) s.Body.Children.Add(CabKit.Line(L("hb_cab_notifs_empty"), 16, false, false));
-					foreach (var o in cs)
+					var notices = JArr(res.Data).OfType<System.Text.Json.Nodes.JsonObject>().ToList();
+					if (notices.Count == 0) s.Body.Children.Add(CabKit.Line(L("hb_cab_notifs_empty"), 16, false, false));
+					foreach (var o in notices)
 					{
 						string sub = JStr(o, "subject");
 						// An empty subject falls back to a generic item title.
@@ -90,17 +90,17 @@ internal partial class CabinetWindow : HbPage
 						}); }));
 						s.Body.Children.Add(c.Root);
 					}
-					if (cs.Count > 0) s.Body.Children.Add(CabKit.CabButton(L("hb_cab_clear_all"), false, true, () => { Fire(async delegate
+					if (notices.Count > 0) s.Body.Children.Add(CabKit.CabButton(L("hb_cab_clear_all"), false, true, () => { Fire(async delegate
 					{
 						// Declining the confirmation returns before any request is sent.
-						if (!await Ask(screenCts?.Token ?? CancellationToken.None, L("hb_cab_clear_title"), "", L("hb_cab_clear_btn"))) return;
-						var r2 = await HbApiClient.Request("DELETE", "notifications", null, token, default);
+						if (!await Ask(screenToken, L("hb_cab_clear_title"), "", L("hb_cab_clear_btn"))) return;
+						var r = await HbApiClient.Request("DELETE", "notifications", null, token, default);
 						Dispatcher.UIThread.Post(async delegate
 						{
 							try
 							{
-								if (!r2.Success && r2.Status == 401) { OnSessionLost(true); return; }
-								if (!r2.Success) { await CabKit.ErrorDialog(Host, r2.ErrorMessage ?? L("hb_cab_request_failed")); return; }
+								if (!r.Success && r.Status == 401) { OnSessionLost(true); return; }
+								if (!r.Success) { await CabKit.ErrorDialog(Host, r.ErrorMessage ?? L("hb_cab_request_failed")); return; }
 								LoadNotifications(s, tag);
 							}
 							catch { }

@@ -113,12 +113,12 @@ namespace TelriRel.Views.Cabinet
                 busy = true; s.SetBusy(true);
                 try
                 {
-                    string addr = "", p1 = "", p2 = ""; bool cs = false;
+                    string addr = "", password = "", confirmation = ""; bool consented = false;
                     // consent.IsChecked == true turns an unset (null) state into false. Both
                     // password copies are sent untrimmed for the server to compare.
-                    await Dispatcher.UIThread.InvokeAsync(() => { addr = email.Text?.Trim() ?? ""; p1 = pw.Text ?? ""; p2 = pw2.Text ?? ""; cs = consent.IsChecked == true; });
+                    await Dispatcher.UIThread.InvokeAsync(() => { addr = email.Text?.Trim() ?? ""; password = pw.Text ?? ""; confirmation = pw2.Text ?? ""; consented = consent.IsChecked == true; });
                     var res = await HbApiClient.Request("POST", "auth/register/start",
-                        new Dictionary<string, object?> { ["email"] = addr, ["password"] = p1, ["password_confirmation"] = p2, ["consent"] = cs });
+                        new Dictionary<string, object?> { ["email"] = addr, ["password"] = password, ["password_confirmation"] = confirmation, ["consent"] = consented });
                     await Dispatcher.UIThread.InvokeAsync(async () =>
                     {
                         if (!res.Success) { await CabKit.ErrorDialog(Host, res.ErrorMessage ?? L("hb_cab_request_failed")); return; }
@@ -212,11 +212,11 @@ namespace TelriRel.Views.Cabinet
                 busy = true; s.SetBusy(true);
                 try
                 {
-                    string c = "", p1 = "", p2 = "";
+                    string c = "", password = "", confirmation = "";
                     // The code is trimmed, while both new passwords are sent exactly as typed.
-                    await Dispatcher.UIThread.InvokeAsync(() => { c = code.Text?.Trim() ?? ""; p1 = pw.Text ?? ""; p2 = pw2.Text ?? ""; });
+                    await Dispatcher.UIThread.InvokeAsync(() => { c = code.Text?.Trim() ?? ""; password = pw.Text ?? ""; confirmation = pw2.Text ?? ""; });
                     var res = await HbApiClient.Request("POST", "auth/password-reset/finish",
-                        new Dictionary<string, object?> { ["email"] = addr, ["code"] = c, ["password"] = p1, ["password_confirmation"] = p2 });
+                        new Dictionary<string, object?> { ["email"] = addr, ["code"] = c, ["password"] = password, ["password_confirmation"] = confirmation });
                     await Dispatcher.UIThread.InvokeAsync(async () =>
                     {
                         if (!res.Success) { await CabKit.ErrorDialog(Host, res.ErrorMessage ?? L("hb_cab_request_failed")); return; }
@@ -400,14 +400,14 @@ namespace TelriRel.Views.Cabinet
                 busy = true; s.SetBusy(true);
                 try
                 {
-                    string addr = "", p1 = "", p2 = ""; bool cs = false;
+                    string addr = "", password = "", confirmation = ""; bool consented = false;
                     // The inputs are read as in registration, with null consent treated as false
                     // and untrimmed passwords.
-                    await Dispatcher.UIThread.InvokeAsync(() => { addr = email.Text?.Trim() ?? ""; p1 = pw.Text ?? ""; p2 = pw2.Text ?? ""; cs = consent.IsChecked == true; });
+                    await Dispatcher.UIThread.InvokeAsync(() => { addr = email.Text?.Trim() ?? ""; password = pw.Text ?? ""; confirmation = pw2.Text ?? ""; consented = consent.IsChecked == true; });
                     // Unlike the sign-in requests, the binding requests pass token as an extra
                     // argument.
                     var res = await HbApiClient.Request("POST", "auth/bind-email/start",
-                        new Dictionary<string, object?> { ["email"] = addr, ["password"] = p1, ["password_confirmation"] = p2, ["consent"] = cs }, token);
+                        new Dictionary<string, object?> { ["email"] = addr, ["password"] = password, ["password_confirmation"] = confirmation, ["consent"] = consented }, token);
                     await Dispatcher.UIThread.InvokeAsync(async () =>
                     {
                         if (!res.Success) { await CabKit.ErrorDialog(Host, res.ErrorMessage ?? L("hb_cab_request_failed")); return; }

@@ -77,7 +77,7 @@ namespace TelriRel.Views.Cabinet
                     waiting = true;
                     Ui(ct, delegate
                     {
-                        ((InputElement)openBtn!).IsEnabled = false;
+                        openBtn!.IsEnabled = false;
                         waitBox!.Children.Add(CabKit.Line(L("hb_cab_tg_wait"), 15, true, true));
                         waitBox.Children.Add(CabKit.Spinner());
                     });

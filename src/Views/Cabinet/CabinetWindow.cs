@@ -26,8 +26,6 @@ using TelriRel.Services;
 namespace TelriRel.Views.Cabinet;
 
 [System.Reflection.Obfuscation(Exclude = true, ApplyToMembers = true)]
-[System.Reflection.Obfuscation(Exclude = true, ApplyToMembers = true)]
-[System.Reflection.Obfuscation(Exclude = true, ApplyToMembers = true)]
 internal partial class CabinetWindow : HbPage
 {
     /// <summary>
@@ -295,13 +293,12 @@ internal partial class CabinetWindow : HbPage
             });
             return s0.Root;
         }
-        var pf = prefill;
-        var u = HbApiClient.JObj(pf["user"]);
+        var u = HbApiClient.JObj(prefill["user"]);
         // The greeting uses email or login and falls back to a generic user label when both are
         // blank or whitespace.
         var s = CabKit.Screen(L("hb_cab_dash_hello", string.IsNullOrWhiteSpace(HbApiClient.JStr(u, "email", "login")) ? L("hb_cab_user") : HbApiClient.JStr(u, "email", "login")), onBack: GoBack);
         var tok = token ?? "";
-        var bal = HbApiClient.JObj(pf["balance"]);
+        var bal = HbApiClient.JObj(prefill["balance"]);
         var balCard = CabKit.Card(L("hb_cab_balance"));
         var balanceText = new TextBlock { FontSize = 28, FontWeight = FontWeight.Bold, Foreground = CabKit.Snow };
         var forecastText = new TextBlock { FontSize = 14, Foreground = (IBrush)new SolidColorBrush(Color.FromUInt32(0xFFFBBF24)) };
@@ -317,7 +314,7 @@ internal partial class CabinetWindow : HbPage
         s.Body.Children.Add(CabKit.ActionRow("play", L("hb_cab_openvpn"), L("hb_cab_openvpn_sub"), null, OpenMainVpn));
         // A missing or non-numeric notification_count counts as zero. For example, 0 gives no
         // badge and the empty subtitle, 1 the singular badge, and 5 the plural badge with 5.
-        var notifCount = int.TryParse(HbApiClient.JStr(pf, "notification_count"), out var nc) ? nc : 0;
+        var notifCount = int.TryParse(HbApiClient.JStr(prefill, "notification_count"), out var nc) ? nc : 0;
         s.Body.Children.Add(CabKit.ActionRow("notif", L("hb_cab_notif"),
             notifCount > 0 ? L("hb_cab_notif_new") : L("hb_cab_notif_empty"),
             notifCount <= 0 ? null : notifCount == 1 ? L("hb_cab_notif_one") : L("hb_cab_notif_many", notifCount),
@@ -325,11 +322,11 @@ internal partial class CabinetWindow : HbPage
         s.Body.Children.Add(CabKit.ActionRow("history", L("hb_cab_history"), L("hb_cab_history_sub"), null, () => Push(new CabRoute.Payments())));
         s.Body.Children.Add(CabKit.ActionRow("people", L("hb_cab_ref"), L("hb_cab_ref_sub"), null, () => Push(new CabRoute.Referrals())));
         s.Body.Children.Add(CabKit.ActionRow("help", L("hb_cab_help"), L("hb_cab_help_sub"), null, () => Push(new CabRoute.Help())));
-        var nodes = HbApiClient.JArr(pf["nodes"]);
+        var nodes = HbApiClient.JArr(prefill["nodes"]);
         if (nodes.Count > 0)
         {
-            var nc0 = CabKit.Card(L("hb_cab_nodes"));
-            nc0.Inner.Children.Add(CabKit.Line(L("hb_cab_nodes_sub"), 13));
+            var nodesCard = CabKit.Card(L("hb_cab_nodes"));
+            nodesCard.Inner.Children.Add(CabKit.Line(L("hb_cab_nodes_sub"), 13));
             foreach (var n in nodes.OfType<JsonObject>())
             {
                 // A missing ok field counts as offline.
@@ -342,11 +339,11 @@ internal partial class CabinetWindow : HbPage
                 var ms = HbApiClient.JStr(n, "latency_ms");
                 // Nodes without a title are labelled "VPN", and the latency label is left empty
                 // when latency_ms is missing.
-                nc0.Inner.Children.Add(CabKit.NodeRow(string.IsNullOrWhiteSpace(HbApiClient.JStr(n, "title")) ? "VPN" : HbApiClient.JStr(n, "title"), sub, ok, ms == "" ? "" : L("hb_cab_ms", ms)));
+                nodesCard.Inner.Children.Add(CabKit.NodeRow(string.IsNullOrWhiteSpace(HbApiClient.JStr(n, "title")) ? "VPN" : HbApiClient.JStr(n, "title"), sub, ok, ms == "" ? "" : L("hb_cab_ms", ms)));
             }
-            s.Body.Children.Add(nc0.Root);
+            s.Body.Children.Add(nodesCard.Root);
         }
-        var news = HbApiClient.JArr(pf["news"]);
+        var news = HbApiClient.JArr(prefill["news"]);
         if (news.Count > 0)
         {
             s.Body.Children.Add(new TextBlock { Text = L("hb_cab_news"), FontSize = 21, FontWeight = FontWeight.Bold, Foreground = CabKit.Snow });
