@@ -28,7 +28,7 @@ using TelriRel.Views.Cabinet;
 using TelriRel.Views.Settings;
 namespace TelriRel.Views.Servers;
 
-/// <summary>v1.7.13, пункт 1 — редактор цепочки узлов (PROXYCHAIN): сетевые поля и поля
+/// <summary>Редактор цепочки узлов (PROXYCHAIN): сетевые поля и поля
 /// безопасности не показываются. Форма: Remarks + список AutoCompleteBox по remarks профилей +
 /// «↑»/«↓»/«✕» у каждой строки и «+» для новой строки (порт ServerCustomConfigChainActivity.kt).</summary>
 [System.Reflection.Obfuscation(Exclude = true, ApplyToMembers = true)]
