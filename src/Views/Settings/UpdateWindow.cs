@@ -20,11 +20,11 @@ using TelriRel.Views.Cabinet;
 
 namespace TelriRel.Views.Settings;
 
-/// <summary>v1.6.8 ⚙️ Проверка обновлений — порт Kotlin UpdateActivity. Экран: переключатель
+/// <summary>Проверка обновлений — порт Kotlin UpdateActivity. Экран: переключатель
 /// предрелизов, строка проверки обновлений и текущая версия. При найденной версии спрашивает через
 /// <see cref="SetKit.ConfirmInfoDlg"/> и запускает загрузку и применение. Для вызова вне этого
 /// экрана (из <see cref="CabinetWindow"/>) — <see cref="OfferUpdate"/>.</summary>
-[SuppressMessage("Roslyn", "CA1001", Justification = "v1.8.28 пункт 15: detach подписки HbUpdate.DownloadProgress/Finished.")]
+[SuppressMessage("Roslyn", "CA1001", Justification = "detach подписки HbUpdate.DownloadProgress/Finished.")]
 [System.Reflection.Obfuscation(Exclude = true, ApplyToMembers = true)]
 internal class UpdateWindow : HbPage
 {
@@ -42,7 +42,7 @@ internal class UpdateWindow : HbPage
     /// downloading branches.
     /// </summary>
     private readonly TextBlock status;
-    // v1.7.3 фаза 9.2, пункт 12: индикатор процесса загрузки пакета обновления — линейный
+    // Индикатор процесса загрузки пакета обновления — линейный
     // ProgressBar (значение приходит из обработчика HbUpdate.DownloadProgress), рядом со
     // спиннером и статусом.
     private readonly ProgressBar dl;
@@ -64,7 +64,7 @@ internal class UpdateWindow : HbPage
         root.Children.Add(top); root.Children.Add(busy); root.Children.Add(status); root.Children.Add(dl);
         root.Children.Add(new ScrollViewer { Content = rows });
         DockPanel.SetDock(top, Dock.Top); DockPanel.SetDock(busy, Dock.Top); DockPanel.SetDock(status, Dock.Top); DockPanel.SetDock(dl, Dock.Top);
-        // v1.8.28 пункт 15: единоразовая подписка DownloadProgress/Finished, отписка при
+        // Единоразовая подписка DownloadProgress/Finished, отписка при
         // отсоединении от визуального дерева.
         HbUpdate.DownloadProgress += OnSharedProgress;
         HbUpdate.DownloadFinished += OnDownloadFinished;
@@ -101,10 +101,10 @@ internal class UpdateWindow : HbPage
         // A null or empty URL does nothing at all. The non-Windows branch comes before
         // TryBeginDownload, so opening the page in a browser never claims the download slot.
         if (string.IsNullOrEmpty(url)) return;
-        // v1.7.3 фаза 9.4, пункт 15: на Linux/macOS апдейтера нет — открываем страницу выдачи в
+        // На Linux/macOS апдейтера нет — открываем страницу выдачи в
         // браузере, прогресс и применение не запускаются.
         if (!OperatingSystem.IsWindows()) { CabKit.OpenHttps(url); return; }
-        // v1.7.3 фаза 9.5, пункт 14: загрузка может идти после закрытия окна — общий источник
+        // Загрузка может идти после закрытия окна — общий источник
         // состояния возобновляет отображение при повторном открытии экрана.
         if (!HbUpdate.TryBeginDownload())
         {
@@ -166,7 +166,7 @@ internal class UpdateWindow : HbPage
     /// по подтверждению — загрузка и применение, при успехе — <paramref name="realExit"/>.</summary>
     public static void OfferUpdate(Control host, HbUpdate.Result r, Action realExit)
     {
-        // v1.7.3 фаза 10.2, пункт 1: оффер во время идущей загрузки показывается ТОЛЬКО через Toast.
+        // Оффер во время идущей загрузки показывается ТОЛЬКО через Toast.
         if (HbUpdate.Downloading) { CabKit.Toast(host as TopLevel ?? TopLevel.GetTopLevel(host)!, L("update_downloading"), false); return; }
         // The dialog title carries LatestVersion, or an empty string when it is null, and the body
         // carries the release notes. The confirm action starts the download without awaiting it.
@@ -182,7 +182,7 @@ internal class UpdateWindow : HbPage
         // The host may be the TopLevel itself or a control inside one, and the lookup result is
         // assumed to be non-null.
         TopLevel top = host as TopLevel ?? TopLevel.GetTopLevel(host)!;
-        // v1.7.3 фаза 9.5, пункт 14: загрузка может идти после закрытия окна.
+        // Загрузка может идти после закрытия окна.
         if (!HbUpdate.TryBeginDownload()) { Dispatcher.UIThread.Post(() => CabKit.Toast(top, L("update_downloading"), false)); return; }
         // Unlike DoDownloadApplyAsync, the slot is claimed before the platform check, so this
         // branch must call EndDownload itself or the slot would stay claimed.
