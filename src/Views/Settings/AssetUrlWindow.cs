@@ -75,12 +75,12 @@ internal class AssetUrlWindow : HbChromeWindow
         var remarks = remarksBox.Text ?? "";
         var url = urlBox.Text ?? "";
         // Whitespace-only input is rejected, but accepted values are stored untrimmed.
-        var bad1 = remarks.Trim().Length == 0;
-        var bad2 = url.Trim().Length == 0;
+        var remarksEmpty = remarks.Trim().Length == 0;
+        var urlEmpty = url.Trim().Length == 0;
         // Both borders are reset on each try so a corrected field loses its error mark.
-        remarksBox.BorderBrush = bad1 ? ERR : OKB;
-        urlBox.BorderBrush = bad2 ? ERR : OKB;
-        if (bad1 || bad2) return;
+        remarksBox.BorderBrush = remarksEmpty ? ERR : OKB;
+        urlBox.BorderBrush = urlEmpty ? ERR : OKB;
+        if (remarksEmpty || urlEmpty) return;
         var list = HbAssets.Load();
         // Remarks must be unique, compared exactly, among entries other than the one being edited.
         if (list.Any(x => x.Remarks == remarks && x.Guid != editGuid)) { CabKit.Toast(this, L("msg_remark_is_duplicate"), false); return; }

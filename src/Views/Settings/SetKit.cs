@@ -512,12 +512,12 @@ internal static class SetKit
     // ── SwitchListDlg ─────────────────────────────────────────────────────────
 
     public static void SwitchListDlg(Control owner,
-        (string key, string text, bool checked_)[] items,
+        (string key, string text, bool isChecked)[] items,
         Func<bool[], bool>[] enabledFn,
         Action<bool[]> onOk)
     {
         // vals starts as a copy of the checked flags, and it is the only state the dialog changes.
-        var vals = items.Select(i => i.checked_).ToArray();
+        var vals = items.Select(i => i.isChecked).ToArray();
         var col = new StackPanel();
         Avalonia.Controls.Window dlg = null!;
 
@@ -532,12 +532,12 @@ internal static class SetKit
                 var k = i;
                 // A null enabledFn array, a short array or a null entry leaves the row enabled.
                 // For example, an entry of v => v[0] makes row 1 usable only while row 0 is on.
-                var enabled2 = enabledFn is not null && k < enabledFn.Length && enabledFn[k] is not null
+                var enabled = enabledFn is not null && k < enabledFn.Length && enabledFn[k] is not null
                     ? enabledFn[k](vals) : true;
                 // key is used as the row title and text as its summary. Each toggle stores the new
                 // value and then rebuilds the whole list.
                 col.Children.Add(SwitchRow(items[k].key, items[k].text, vals[k],
-                    v => { vals[k] = v; Rebuild(); }, enabled2));
+                    v => { vals[k] = v; Rebuild(); }, enabled));
             }
         }
         Rebuild();
